@@ -13,7 +13,7 @@ namespace RandomTerrainEnhance
 {
     public static class Arbiter
     {
-        public const string TFA_GUID = "com.exampleauthor.peak.truefinalascent";
+        public const string TFA_GUID = Plugin.TFA_GUID;
 
         public static string TfaVersion { get; private set; }
 

@@ -27,7 +27,7 @@ namespace RandomTerrainEnhance
     /// Soft dependencies only order loading after these plugins when they are present; the plugin
     /// still loads without them and each feature checks for its target at runtime.
     /// </summary>
-    [BepInDependency("com.zhtranslator.terrainrandomiser_zh", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.aiaemod.terrainrandomiser_zh", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(TR_GUID, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(TFA_GUID, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(WIND_GUID, BepInDependency.DependencyFlags.SoftDependency)]
@@ -47,7 +47,7 @@ namespace RandomTerrainEnhance
 
         // 外部模组 GUID（随常量保持英文原名）
         // 外部模组 GUID / Photon 属性键（英文原名）
-        public const string TR_GUID = "com.trauthor.terrainrandomiser";
+        public const string TR_GUID = "com.snosz.terrainrandomiser";
         public const string TFA_GUID = "com.tfaauthor.peak.truefinalascent";
         public const string WIND_GUID = "com.an0n.fairStorms";
         // 本模组声明属性

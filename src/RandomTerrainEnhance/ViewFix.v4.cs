@@ -117,7 +117,7 @@ namespace RandomTerrainEnhance
                 _trAssigned = false;
 
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 场景卸载（{sceneName}）：已清理地形随机器残留待分配 ViewID 表（{viewCount} 项, awaiting={awaiting}），阻断死表刷屏");
+                    $"{Plugin.TAG} 场景卸载（{sceneName}）：已清理地形随机器残留待分配 ViewID 表（{viewCount} 项, awaiting={awaiting}），阻断死表刷屏");
             }
             catch (Exception ex)
             {
@@ -260,7 +260,7 @@ namespace RandomTerrainEnhance
                 // the room property's array.
                 Tr.FReceivedViewIDs.SetValue(null, new List<int>(arr));
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 同局重载：已从房间属性补回生成物 ViewID 表（{arr.Length} 项），" +
+                    $"{Plugin.TAG} 同局重载：已从房间属性补回生成物 ViewID 表（{arr.Length} 项），" +
                     "避免生成物停在 ViewID 0");
             }
             catch (Exception ex)
@@ -353,7 +353,7 @@ namespace RandomTerrainEnhance
                 if (PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom) _captured = captured;
 
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 未分配 view 扫描: {total} 个, 生成物分段 {_segs.Count} 段, 固定物 {captured.Count} 个");
+                    $"{Plugin.TAG} 未分配 view 扫描: {total} 个, 生成物分段 {_segs.Count} 段, 固定物 {captured.Count} 个");
             }
             catch (Exception ex)
             {
@@ -402,7 +402,7 @@ namespace RandomTerrainEnhance
                 if (!_sentSpawnSegs) return;
 
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 已广播生成物分段表: {_segs.Count} 段, 未分配 view {total} 个");
+                    $"{Plugin.TAG} 已广播生成物分段表: {_segs.Count} 段, 未分配 view {total} 个");
             }
             catch (Exception ex)
             {
@@ -513,11 +513,11 @@ namespace RandomTerrainEnhance
                 Tr.FAwaitingViewIDs?.SetValue(null, false);
 
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 分段 ViewID 映射完成: {mapped} 个, 分歧段 {diverged} 处");
+                    $"{Plugin.TAG} 分段 ViewID 映射完成: {mapped} 个, 分歧段 {diverged} 处");
                 if (diverged > 0)
                     Gui.AddToast(Loc.T(
-                        $"[{Mod.Name}] ViewID alignment done, isolated {diverged} count divergence(s)",
-                        $"{L.Mod} ViewID 分段对齐完成，隔离 {diverged} 处数量分歧"));
+                        $"[{Plugin.NAME_EN}] ViewID alignment done, isolated {diverged} count divergence(s)",
+                        $"{Plugin.TAG} ViewID 分段对齐完成，隔离 {diverged} 处数量分歧"));
 
                 // Marking the spawned views assigned opens TickApply's timing gate, so fixed
                 // objects are corrected right away and not only in UpdatePost.
@@ -611,7 +611,7 @@ namespace RandomTerrainEnhance
                 if (!room.SetCustomProperties(p, null, null)) return; // 没广播成功则不清，下一 AssignPost 重试
 
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 已广播固定物 ViewID 映射: {data.Count / 2} 项 (路径冲突跳过 {skipped}, 无ID {none}, 捕获 {_captured.Count})");
+                    $"{Plugin.TAG} 已广播固定物 ViewID 映射: {data.Count / 2} 项 (路径冲突跳过 {skipped}, 无ID {none}, 捕获 {_captured.Count})");
             }
             catch (Exception ex)
             {
@@ -707,11 +707,11 @@ namespace RandomTerrainEnhance
                 // run.
                 _applied = true;
                 Plugin.Log.LogInfo(
-                    $"{L.Mod} 固定物 ViewID 对齐完成: 匹配 {mapped}/{arr.Length / 2}, 校正 {ok} 个, 未匹配 {unmatched}, 本机路径冲突 {duplicateKeys.Count}");
+                    $"{Plugin.TAG} 固定物 ViewID 对齐完成: 匹配 {mapped}/{arr.Length / 2}, 校正 {ok} 个, 未匹配 {unmatched}, 本机路径冲突 {duplicateKeys.Count}");
                 if (ok > 0)
                     Gui.AddToast(Loc.T(
-                        $"[{Mod.Name}] Corrected ViewID misalignment for {ok} scene object(s) (statues/fixed items)",
-                        $"{L.Mod} 已校正 {ok} 个固定物的 ViewID 错位（雕像/固定物品）"));
+                        $"[{Plugin.NAME_EN}] Corrected ViewID misalignment for {ok} scene object(s) (statues/fixed items)",
+                        $"{Plugin.TAG} 已校正 {ok} 个固定物的 ViewID 错位（雕像/固定物品）"));
             }
             catch (Exception ex)
             {
@@ -774,7 +774,7 @@ namespace RandomTerrainEnhance
                 for (int i = 0; i < all.Count; i++)
                     if (all[i] != null) all[i].index = i;
 
-                Plugin.Log.LogInfo($"{L.Mod} FakeItem 索引已确定性重排: {all.Count} 项");
+                Plugin.Log.LogInfo($"{Plugin.TAG} FakeItem 索引已确定性重排: {all.Count} 项");
             }
             catch (Exception ex)
             {

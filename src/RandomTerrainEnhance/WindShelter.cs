@@ -70,7 +70,7 @@ public static class WindShelter
     public static void Init(ConfigFile cfg, string section)
     {
         Enable = LanguageConfig.Bind(cfg, "Fixes", "修复", "Built-in Storm Shelter (raycast, when baking off)", "内置风暴遮蔽射线兜底(无烘焙时)", true, // 配置 风暴内置射线遮蔽
-            new("When lightmap baking is OFF room-wide (host-authoritative), judge Alpine/Roots storm shelter with an upwind raycast instead of the (stale) lightmap, so hiding behind terrain blocks the cold/push even without baking. Ported from Zeph Fair Storms; auto-disabled if that mod is installed, or during a TrueFinalAscent run. Per-machine local, does not affect sync."));
+            new ConfigDescription("When lightmap baking is OFF room-wide (host-authoritative), judge Alpine/Roots storm shelter with an upwind raycast instead of the (stale) lightmap, so hiding behind terrain blocks the cold/push even without baking. Ported from Zeph Fair Storms; auto-disabled if that mod is installed, or during a TrueFinalAscent run. Per-machine local, does not affect sync."));
         Distance = LanguageConfig.Bind(cfg, "Fixes", "修复", "Storm Shelter Ray Distance", "风暴遮蔽射线距离", 10f * CharacterStats.unitsToMeters, new ConfigDescription(Loc.T("How close terrain upwind must be to count as sheltered (game metres, matching campfires). Legacy values are converted once; the physical shelter range is unchanged.", "上风多近有地形算被挡（游戏米，与原版营火一致）。旧配置首次升级自动换算，实际挡风范围不变。"), new AcceptableValueRange<float>(3f * CharacterStats.unitsToMeters, 30f * CharacterStats.unitsToMeters))); // 配置 遮蔽射线距离（原项）
     }
 
