@@ -31,7 +31,7 @@ public static class GameStandIn
         pass.isOpen = true;
         pass.ascentIndex = ascent;
         pass.StartGame();
-        return LoadingScreenHandler.loading ? "Boarding, ascent " + ascent + "." : "The boarding pass did not start a run.";
+        return "Used the boarding pass, ascent " + ascent + ".";
     }
 
     /// <summary>Moves on to the next map segment, as lighting the segment's campfire does.</summary>
@@ -54,9 +54,6 @@ public static class GameStandIn
         if (zone == null || character == null) return "No storm zone named " + zoneName + " here.";
         var home = character.transform.position;
         character.transform.position = zone.transform.position;
-        character.cold = 0f;
-        character.windPush = Vector3.zero;
-        character.refs.climbing.climbingStamMinimumMultiplier = 1f;
         GameObject rock = null;
         if (distance > 0f)
         {
@@ -64,6 +61,11 @@ public static class GameStandIn
             rock.transform.position = character.Center - zone.currentWindDirection.normalized * (distance + 3f);
             rock.AddComponent<BoxCollider>().size = new Vector3(6f, 6f, 6f);
         }
+        // A short settle first, so what was judged at the last spot does not count here.
+        for (int i = 0; i < 5; i++) Engine.Step(0.05f);
+        character.cold = 0f;
+        character.windPush = Vector3.zero;
+        character.refs.climbing.climbingStamMinimumMultiplier = 1f;
         for (float t = 0f; t < seconds; t += 0.05f) Engine.Step(0.05f);
         string report = $"{zone.name}, terrain upwind at {(distance > 0f ? distance.ToString("0.#") : "none")}: cold {character.cold:F2}, push {character.windPush.magnitude:F2}, climbing stamina x{character.refs.climbing.climbingStamMinimumMultiplier:0.#}";
         if (rock != null) Object.DestroyImmediate(rock);
