@@ -294,6 +294,7 @@ namespace Example
 
         private static IEnumerator Joined()
         {
+            yield return null;
             yield return Until(() => PhotonNetwork.InRoom);
             var room = PhotonNetwork.CurrentRoom;
             Console.WriteLine(room == null ? "not in a room"

@@ -165,7 +165,7 @@ namespace RandomTerrainEnhance
         /// token. Safe to call every tick; idempotent.</summary>
         public static void FlushPendingLock()
         {
-            if (_pendingLock == null || !PhotonNetwork.IsMasterClient || !TrSession.HasRoomOptions) return;
+            if (_pendingLock == null || !PhotonNetwork.IsMasterClient || (TrSession.InOnlineRoom ? !TrSession.HasRoomOptions : !PhotonNetwork.InRoom)) return;
             // A lock queued under a different run token is held back and not sent into the current
             // run.
             if (_pendingLockToken != TrSession.ActiveToken) return;

@@ -77,6 +77,17 @@ namespace TerrainRandomiser
             return true;
         }
     }
+
+    /// <summary>A host that continued a quicksaved run sends the island's view IDs again into its new room.</summary>
+    [HarmonyPatch(typeof(NetworkConnector), nameof(NetworkConnector.OnJoinedRoom))]
+    internal static class OnJoinedRoomPatch
+    {
+        private static void Postfix()
+        {
+            if (Plugin.loadingQuickSave && PhotonNetwork.IsMasterClient && Plugin.viewIDsToSend != null)
+                Plugin.Instance.SendViewIDsToClients(Plugin.viewIDsToSend);
+        }
+    }
 }
 
 namespace TerrainRandomiser.TerrainGeneration

@@ -170,7 +170,9 @@ public class LoadingScreenHandler : MonoBehaviour
         bool loaded = false;
         void Loaded(Scene scene, LoadSceneMode mode) => loaded = true;
         SceneManager.sceneLoaded += Loaded;
-        PhotonNetwork.LoadLevel(sceneName);
+        // A client that already followed the room's scene there does not load it again.
+        if (SceneManager.GetActiveScene().name != sceneName) PhotonNetwork.LoadLevel(sceneName);
+        else loaded = true;
         while (!loaded) yield return null;
         SceneManager.sceneLoaded -= Loaded;
         loading = false;

@@ -90,9 +90,16 @@ public static class GameStandIn
         return "Continuing run " + run.runId + " in " + run.levelName + ".";
     }
 
-    /// <summary>Each spawner on the map: path, prop count and where it stands (x, z).</summary>
+    /// <summary>Each spawner on the map: path, prop count, a digest of where its props stand, and where it stands (x, z).</summary>
     public static List<string> Spawners() => Map<PropSpawner>().Select(s =>
-        $"{PathOf(s.transform)}  count={s.transform.childCount}  at ({s.transform.position.x:0},{s.transform.position.z:0})").ToList();
+        $"{PathOf(s.transform)}  count={s.transform.childCount}  layout={Layout(s.transform):x4}  at ({s.transform.position.x:0},{s.transform.position.z:0})").ToList();
+
+    private static int Layout(Transform spawner)
+    {
+        int h = 17;
+        foreach (Transform prop in spawner) h = h * 31 + Mathf.RoundToInt(prop.position.x * 10f) * 7919 + Mathf.RoundToInt(prop.position.z * 10f);
+        return h & 0xffff;
+    }
 
     /// <summary>Each network view on the map: path and view ID.</summary>
     public static List<string> Views() => Map<PhotonView>().Select(v => $"{PathOf(v.transform)}  {v.ViewID}").ToList();

@@ -1,5 +1,6 @@
 // Stand-in for the game's two scenes: the airport with its kiosk and boarding pass, and the island with its map, segments, props and storms.
 using System.Collections.Generic;
+using System.Linq;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -64,10 +65,14 @@ public static class GameScenes
             map.viewsToDestoryIfNotAlreadyWhenSwitchingSegments.Add(Child(map.segments[0].segmentParent, item, new Vector3(5f, 0f, 20f)).gameObject.AddComponent<PhotonView>());
         map.viewsToDestoryIfNotAlreadyWhenSwitchingSegments.Add(map.segments[Segments.Length - 1].segmentCampfire.GetComponent<PhotonView>());
 
-        // The scene's own props were placed from the level's seed, on this machine's terrain.
+        // The scene's own props were baked when the scene was made: placed from the level's seed, on terrain without this
+        // machine's holes, so they and the scene's view IDs are the same everywhere.
         var state = Random.state;
+        var holes = Physics.Holes.ToList();
+        Physics.Holes.Clear();
         Random.InitState(generation.seed);
         foreach (var spawner in map.GetComponentsInChildren<PropSpawner>(true)) spawner.ExecuteImmediately();
+        Physics.Holes.AddRange(holes);
         Random.state = state;
         AssignSceneViewIds(scene);
     }

@@ -339,7 +339,9 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
+        /// <summary>Real time: it follows the wall clock whatever speed the frames run at.</summary>
+        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
+        private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
         public static float timeSinceLevelLoad => time - levelLoadTime;
         internal static float levelLoadTime;
         public static float timeScale { get; set; } = 1f;
@@ -406,7 +408,6 @@ namespace UnityEngine
             Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.unscaledTime += dt;
-            Time.realtimeSinceStartup += dt;
             Time.time += Time.deltaTime;
             Input.BeginFrame();
             BeforeUpdate?.Invoke();

@@ -98,9 +98,10 @@ namespace UnityEngine.SceneManagement
             {
                 foreach (var go in old.Roots()) Engine.DestroyNow(go);
                 _scenes[_active].Loaded = false;
-                _scenes.Remove(_active);
+                int gone = _active;
                 _active = 0;
                 sceneUnloaded?.Invoke(old);
+                _scenes.Remove(gone);
             }
             var data = new Data { Handle = _nextHandle++, Name = name };
             _scenes[data.Handle] = data;
