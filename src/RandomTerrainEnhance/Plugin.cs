@@ -223,6 +223,7 @@ namespace RandomTerrainEnhance
             if (entry == null) return;
             _overrides.Remove(entry);
             entry.Value = BakeQuickToggle.Value;
+            entry.ConfigFile.Save();
         }
 
         private void OnDestroy()
