@@ -61,7 +61,7 @@ namespace Example
                 var h = hole.Split(',').Select(F).ToArray();
                 Physics.Holes.Add((new Vector3(h[0], 0f, h[1]), h[2]));
             }
-            if (opt.TryGetValue("--slow-load", out var slow)) LoadingScreenHandler.ScreenSeconds = F(slow);
+            if (opt.TryGetValue("--slow-load", out var slow)) LoadingScreenHandler.ScreenSeconds = SceneManager.LoadSeconds = F(slow);
             InstallPlugins(opt["--plugins"]);
 
             var server = opt["--server"].Split(':');

@@ -349,7 +349,10 @@ namespace Photon.Pun
         {
             if (!AutomaticallySyncScene || IsMasterClient || CurrentRoom == null) return;
             if (CurrentRoom.CustomProperties[CurrentSceneProperty] is string scene && scene != SceneManager.GetActiveScene().name)
+            {
+                Debug.Log("[Photon] Following the room's scene to " + scene);
                 LoadLevel(scene);
+            }
         }
 
         // ---------- dispatch in the frame loop ----------

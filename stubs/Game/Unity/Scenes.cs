@@ -51,10 +51,12 @@ namespace UnityEngine.SceneManagement
         public static readonly List<string> BuildScenes = new List<string>();
         /// <summary>Stand-in only: creates a scene's objects; objects made while it runs belong to that scene.</summary>
         public static readonly Dictionary<string, Action<Scene>> Builders = new Dictionary<string, Action<Scene>>();
+        /// <summary>Stand-in only: unscaled seconds an asynchronous load takes on this machine before its scene activates.</summary>
+        public static float LoadSeconds;
 
         internal const int DontDestroyHandle = -1;
         private static readonly Dictionary<int, Data> _scenes = new Dictionary<int, Data> { { DontDestroyHandle, new Data { Handle = DontDestroyHandle, Name = "DontDestroyOnLoad", Loaded = true } } };
-        private static readonly List<(string Name, AsyncOperation Op)> _pending = new List<(string, AsyncOperation)>();
+        private static readonly List<(string Name, AsyncOperation Op, float Ready)> _pending = new List<(string, AsyncOperation, float)>();
         private static int _nextHandle = 1, _active, _building;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
@@ -76,14 +78,14 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode = LoadSceneMode.Single)
         {
             var op = new AsyncOperation();
-            _pending.Add((name, op));
+            _pending.Add((name, op, Time.unscaledTime + LoadSeconds));
             return op;
         }
         public static AsyncOperation LoadSceneAsync(int buildIndex, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(BuildScenes[buildIndex], mode);
 
         internal static void Progress()
         {
-            var ready = _pending.FirstOrDefault(p => p.Op.allowSceneActivation);
+            var ready = _pending.FirstOrDefault(p => p.Op.allowSceneActivation && Time.unscaledTime >= p.Ready);
             if (ready.Op == null) return;
             _pending.Remove(ready);
             Load(ready.Name);
