@@ -34,7 +34,6 @@ namespace UnityEngine
         public override int GetHashCode() => _id;
 
         public static void Destroy(Object o) => Engine.DeferDestroy(o);
-        public static void Destroy(Object o, float delay) => Engine.DeferDestroy(o);
         public static void DestroyImmediate(Object o) => Engine.DestroyNow(o);
         public static void DontDestroyOnLoad(Object o)
         {
@@ -46,9 +45,7 @@ namespace UnityEngine
             => FindAll(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode mode) where T : Object
             => FindAll(typeof(T), inactive == FindObjectsInactive.Include).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>();
         public static T FindFirstObjectByType<T>() where T : Object => (T)FindFirstObjectByType(typeof(T));
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static Object FindFirstObjectByType(Type type) => FindAll(type, false).FirstOrDefault();
 
         private static IEnumerable<Object> FindAll(Type type, bool includeInactive)
@@ -83,7 +80,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
         public bool activeInHierarchy => this && _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
@@ -115,7 +111,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -139,7 +134,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public static GameObject Find(string name) => all.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
     }
 
     public class Component : Object
@@ -147,10 +141,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -196,7 +188,6 @@ namespace UnityEngine
             set => _localPosition = _parent == null ? value : value - _parent.position;
         }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Vector3 forward => Vector3.forward;
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
@@ -214,7 +205,6 @@ namespace UnityEngine
                     Engine.Send(b, value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -237,52 +227,20 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.done = true; coroutines.Remove(routine); } }
         public void StopCoroutine(IEnumerator routine) => StopCoroutine(coroutines.FirstOrDefault(c => c.Root == routine));
-        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
-        public void Invoke(string method, float delay) => StartCoroutine(Delayed(method, delay));
-        private IEnumerator Delayed(string method, float delay) { yield return new WaitForSeconds(delay); Engine.Send(this, method); }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float _until;
-        public WaitForSecondsRealtime(float seconds) { _until = Time.realtimeSinceStartup + seconds; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < _until;
-    }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
         public float progress => isDone ? 1f : 0.9f;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }
@@ -342,10 +300,7 @@ namespace UnityEngine
         /// <summary>Real time: it follows the wall clock whatever speed the frames run at.</summary>
         public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         private static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static float levelLoadTime;
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -359,7 +314,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool anyKeyDown => Down.Count > 0;
 
         /// <summary>Stand-in only: the example presses or releases a key; it takes effect on the next frame.</summary>
         public static void Press(KeyCode key) => Pending.Add((key, true));

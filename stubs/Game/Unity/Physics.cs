@@ -19,14 +19,13 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 size { get; set; } = new Vector3(1, 1, 1);
         public override Bounds bounds => new Bounds(transform.position + center, size);
     }
 
@@ -49,7 +48,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Names.IndexOf(name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Count ? Names[layer] : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -61,7 +59,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
 
         /// <summary>Stand-in only: holes in this machine's terrain. A hit whose point lies within a hole's radius
         /// (measured across the ground, x and z) passes through, which is how one machine's physics can miss.</summary>
@@ -78,7 +75,7 @@ namespace UnityEngine
             bool found = false;
             foreach (var c in Object.FindObjectsByType<Collider>())
             {
-                if (!c.enabled || (c.isTrigger && query != QueryTriggerInteraction.Collide) || ((1 << c.gameObject.layer) & layerMask) == 0) continue;
+                if (!c.enabled || ((1 << c.gameObject.layer) & layerMask) == 0) continue;
                 if (!Intersect(c.bounds, origin, dir, out float t, out Vector3 normal) || t > best) continue;
                 var point = origin + dir * t;
                 if (Holes.Any(h => Math.Sqrt((point.x - h.Center.x) * (point.x - h.Center.x) + (point.z - h.Center.z) * (point.z - h.Center.z)) <= h.Radius)) continue;

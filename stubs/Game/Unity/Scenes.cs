@@ -36,7 +36,6 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => D != null;
         internal List<GameObject> Roots() { int h = _handle; return GameObject.all.Where(g => g && g.transform.parent == null && g.sceneHandle == h).ToList(); }
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
-        public int rootCount => Roots().Count;
         public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
         public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
         public override bool Equals(object o) => o is Scene s && s == this;
@@ -66,10 +65,7 @@ namespace UnityEngine.SceneManagement
         internal static Data Get(int handle) => _scenes.TryGetValue(handle, out var d) ? d : null;
         internal static int CreationHandle => _building != 0 ? _building : _active;
 
-        public static int sceneCount => _scenes.Count(s => s.Key != DontDestroyHandle);
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
         public static Scene GetActiveScene() => new Scene(_active);
-        public static Scene GetSceneByName(string name) => new Scene(_scenes.Values.FirstOrDefault(d => d.Name == name)?.Handle ?? 0);
 
         public static void LoadScene(string name, LoadSceneMode mode = LoadSceneMode.Single) => Load(name);
         public static void LoadScene(int buildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Load(BuildScenes[buildIndex]);
@@ -115,7 +111,6 @@ namespace UnityEngine.SceneManagement
             finally { _building = 0; }
             data.Loaded = true;
             _active = data.Handle;
-            Time.levelLoadTime = Time.time;
             var scene = new Scene(data.Handle);
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
             activeSceneChanged?.Invoke(old, scene);
@@ -127,6 +122,5 @@ namespace UnityEngine.SceneManagement
         internal static string PathOf(string name) => "Assets/Scenes/" + name + ".unity";
         public static string GetScenePathByBuildIndex(int buildIndex)
             => buildIndex >= 0 && buildIndex < SceneManager.BuildScenes.Count ? PathOf(SceneManager.BuildScenes[buildIndex]) : "";
-        public static int GetBuildIndexByScenePath(string path) => SceneManager.BuildScenes.FindIndex(n => PathOf(n) == path || n == path);
     }
 }
