@@ -25,7 +25,6 @@ namespace PhotonServer
     internal sealed class Room
     {
         public string Name;
-        public int MaxPlayers;
         public int NextActor = 1;
         public int Master;
         /// <summary>In join order, so the first one is the next master.</summary>
@@ -116,7 +115,6 @@ namespace PhotonServer
             var (code, error) = peer.Room != null ? (-1, "Already in room " + peer.Room.Name)
                 : mode == "create" && room != null ? (32766, "A room named " + name + " already exists")
                 : mode == "join" && room == null ? (32758, "No room named " + name)
-                : room != null && room.MaxPlayers > 0 && room.Players.Count >= room.MaxPlayers ? (32765, "Room " + name + " is full")
                 : (0, null);
             if (error != null)
             {
@@ -126,7 +124,7 @@ namespace PhotonServer
             bool created = room == null;
             if (created)
             {
-                room = new Room { Name = name, MaxPlayers = (int?)m["maxPlayers"] ?? 0 };
+                room = new Room { Name = name };
                 Rooms[name] = room;
                 Apply(room.Props, m["roomProps"]);
             }
@@ -141,7 +139,7 @@ namespace PhotonServer
             Send(peer, new JObject
             {
                 ["t"] = "joined", ["room"] = name, ["actor"] = peer.Actor, ["master"] = room.Master, ["created"] = created,
-                ["maxPlayers"] = room.MaxPlayers, ["roomProps"] = Table(room.Props),
+                ["roomProps"] = Table(room.Props),
                 ["players"] = new JArray(room.Players.Select(p => Describe(p, null))),
             });
             Console.WriteLine($"{peer.Nick} joined room {name} as actor {peer.Actor}{(created ? " (created it)" : "")}");
@@ -205,14 +203,12 @@ namespace PhotonServer
             return o;
         }
 
-        /// <summary>Receivers: "all", "others", "master" or an array of actor numbers.</summary>
+        /// <summary>Receivers: "all", "others" or "master".</summary>
         private static void Relay(Peer peer, JToken to, JObject message)
         {
             var room = peer.Room;
             if (room == null) return;
-            IEnumerable<Peer> receivers = to is JArray actors
-                ? room.Players.Where(p => actors.Any(a => (int)a == p.Actor))
-                : (string)to == "all" ? room.Players
+            IEnumerable<Peer> receivers = (string)to == "all" ? room.Players
                 : (string)to == "master" ? room.Players.Where(p => p.Actor == room.Master)
                 : room.Players.Where(p => p != peer);
             foreach (var p in receivers) Send(p, message);

@@ -36,16 +36,14 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? Array.Empty<object>();
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
@@ -198,8 +196,6 @@ namespace BepInEx.Configuration
         protected T ClampValue<T>(T value)
             => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
-
         internal void WriteDescription(TextWriter writer)
         {
             if (Description.Description.Length > 0)
@@ -235,7 +231,7 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -246,16 +242,6 @@ namespace BepInEx.Configuration
         }
 
         internal override void SetSilently(object value) => _value = ClampValue((T)value);
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     /// <summary>
@@ -285,22 +271,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public BepInPlugin OwnerMetadata { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
-        public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public int Count => _entries.Count;
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            entry = _entries.TryGetValue(configDefinition, out var e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-            => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -396,9 +366,8 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, writer.ToString(), new UTF8Encoding(false));
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet && !_loading) Save();
         }
     }

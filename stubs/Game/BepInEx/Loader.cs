@@ -50,8 +50,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        public string Location { get; internal set; }
-        public string TypeName { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
 
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
@@ -63,17 +61,11 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Plug-in type " + GetType().FullName + " has no BepInPlugin attribute.");
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
-            {
-                info = Chainloader.ToPluginInfo(GetType(), metadata);
-            }
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info)) info.Instance = this;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -83,7 +75,6 @@ namespace BepInEx
         public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Stand-in only: the example points the loader at its game folder.</summary>
@@ -103,9 +94,7 @@ namespace BepInEx.Bootstrap
         internal static PluginInfo ToPluginInfo(Type type, BepInPlugin metadata) => new PluginInfo
         {
             Metadata = metadata,
-            Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(),
-            Location = type.Assembly.Location,
-            TypeName = type.FullName
+            Dependencies = type.GetCustomAttributes<BepInDependency>().ToList()
         };
 
         /// <summary>
@@ -139,7 +128,6 @@ namespace BepInEx.Bootstrap
                 foreach (var type in PluginTypes(file))
                 {
                     var info = ToPluginInfo(type, type.GetCustomAttribute<BepInPlugin>());
-                    info.Location = file;
                     if (found.ContainsKey(info.Metadata.GUID))
                         Log.LogWarning("Skipping [" + info + "] because a plug-in with GUID " + info.Metadata.GUID + " was already found");
                     else

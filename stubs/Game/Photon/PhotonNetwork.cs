@@ -144,7 +144,6 @@ namespace Photon.Pun
 
         public static bool CreateRoom(string roomName, RoomOptions roomOptions = null) => Join(roomName, "create", roomOptions);
         public static bool JoinRoom(string roomName) => Join(roomName, "join", null);
-        public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions) => Join(roomName, "joinOrCreate", roomOptions);
 
         private static bool Join(string roomName, string mode, RoomOptions options)
         {
@@ -163,7 +162,7 @@ namespace Photon.Pun
             {
                 ["t"] = "join", ["room"] = roomName, ["mode"] = mode, ["nick"] = LocalPlayer.NickName,
                 ["props"] = Wire.Encode(LocalPlayer.CustomProperties),
-                ["roomProps"] = Wire.Encode(options?.CustomRoomProperties), ["maxPlayers"] = options?.MaxPlayers ?? 0,
+                ["roomProps"] = Wire.Encode(options?.CustomRoomProperties),
             });
             return _joining;
         }
@@ -188,7 +187,7 @@ namespace Photon.Pun
 
         private static void EnterLocalRoom(string roomName, RoomOptions options)
         {
-            var room = new Room(roomName, 1) { MasterClientId = 1 };
+            var room = new Room(roomName) { MasterClientId = 1 };
             Merge(room.CustomProperties, options?.CustomRoomProperties);
             AddPlayer(room, LocalPlayer, 1);
             CurrentRoom = room;
@@ -262,28 +261,24 @@ namespace Photon.Pun
             var options = raiseEventOptions ?? new RaiseEventOptions();
             if (_offline)
             {
-                bool toSelf = options.TargetActors?.Contains(1) ?? options.Receivers != ReceiverGroup.Others;
+                bool toSelf = options.Receivers != ReceiverGroup.Others;
                 if (toSelf) Defer(() => NetworkingClient.Deliver(new EventData { Code = eventCode, CustomData = eventContent, Sender = 1 }));
                 return true;
             }
-            JToken to = options.TargetActors != null ? new JArray(options.TargetActors)
-                : new JValue(options.Receivers == ReceiverGroup.All ? "all" : options.Receivers == ReceiverGroup.MasterClient ? "master" : "others");
+            string to = options.Receivers == ReceiverGroup.All ? "all" : options.Receivers == ReceiverGroup.MasterClient ? "master" : "others";
             return Send(new JObject { ["t"] = "event", ["code"] = eventCode, ["data"] = Wire.Encode(eventContent), ["to"] = to });
         }
 
-        /// <summary>All runs here at once and is relayed to the others; MasterClient runs here only on the master.</summary>
-        internal static void Rpc(PhotonView view, string methodName, RpcTarget target, object[] parameters)
+        /// <summary>Runs here at once and is relayed to the others.</summary>
+        internal static void Rpc(PhotonView view, string methodName, object[] parameters)
         {
-            bool online = CurrentRoom != null && !_offline;
-            bool all = target == RpcTarget.All || target == RpcTarget.AllBuffered;
-            bool toMaster = target == RpcTarget.MasterClient && online && !IsMasterClient;
-            if (online && (all || toMaster || target == RpcTarget.Others || target == RpcTarget.OthersBuffered))
+            if (CurrentRoom != null && !_offline)
                 Send(new JObject
                 {
                     ["t"] = "rpc", ["view"] = view.ViewID, ["method"] = methodName, ["args"] = Wire.Encode(parameters),
-                    ["to"] = toMaster ? "master" : "others",
+                    ["to"] = "others",
                 });
-            if (all || (target == RpcTarget.MasterClient && !toMaster)) view.Execute(methodName, parameters);
+            view.Execute(methodName, parameters);
         }
 
         // ---------- view IDs ----------
@@ -309,13 +304,6 @@ namespace Photon.Pun
                 return id;
             }
             throw new InvalidOperationException("No free view ID left for owner " + owner);
-        }
-
-        public static void Destroy(GameObject targetGo)
-        {
-            var view = targetGo ? targetGo.GetComponent<PhotonView>() : null;
-            if (view) Destroy(view);
-            else if (targetGo) UnityEngine.Object.Destroy(targetGo);
         }
 
         /// <summary>Destroys the view's object here; the owner (the master for room objects) also tells the others.</summary>
@@ -461,7 +449,7 @@ namespace Photon.Pun
         {
             _joining = false;
             int me = (int)m["actor"];
-            var room = new Room((string)m["room"], (int)m["maxPlayers"]) { MasterClientId = (int)m["master"] };
+            var room = new Room((string)m["room"]) { MasterClientId = (int)m["master"] };
             Merge(room.CustomProperties, (Hashtable)Decode(m["roomProps"]));
             foreach (var d in m["players"])
             {

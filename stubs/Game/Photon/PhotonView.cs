@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered }
+    public enum RpcTarget { All }
 
     /// <summary>Marks a method that RPC calls may run.</summary>
     [AttributeUsage(AttributeTargets.Method)]
@@ -34,9 +34,9 @@ namespace Photon.Pun
         /// <summary>The master controls room objects; outside a room everything is ours.</summary>
         public bool IsMine => !PhotonNetwork.InRoom || (OwnerActorNr == 0 ? PhotonNetwork.IsMasterClient : Owner != null && Owner.IsLocal);
 
-        /// <summary>Runs the [PunRPC] method of that name on this view's components on every peer the target names.</summary>
+        /// <summary>Runs the [PunRPC] method of that name on this view's components on every peer.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
-            => PhotonNetwork.Rpc(this, methodName, target, parameters ?? new object[0]);
+            => PhotonNetwork.Rpc(this, methodName, parameters ?? new object[0]);
 
         internal void Execute(string methodName, object[] parameters)
         {

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using Photon.Pun;
 
 namespace ExitGames.Client.Photon
@@ -17,20 +16,6 @@ namespace ExitGames.Client.Photon
         }
 
         public new IDictionaryEnumerator GetEnumerator() => ((IDictionary)this).GetEnumerator();
-
-        /// <summary>Entries as key=value, arrays and tables spelled out, for printing.</summary>
-        public override string ToString() => "{" + string.Join(", ", Keys.Select(k => Show(k) + "=" + Show(this[k]))) + "}";
-
-        private static string Show(object value) => value switch
-        {
-            null => "null",
-            string s => "\"" + s + "\"",
-            bool b => b ? "true" : "false",
-            byte[] bytes => "byte[" + bytes.Length + "]",
-            Hashtable table => table.ToString(),
-            IEnumerable items => "[" + string.Join(", ", items.Cast<object>().Select(Show)) + "]",
-            _ => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture),
-        };
     }
 
     public class EventData
@@ -57,18 +42,12 @@ namespace Photon.Realtime
     public class RaiseEventOptions
     {
         public ReceiverGroup Receivers;
-        /// <summary>When set, the event goes to these actors instead of Receivers.</summary>
-        public int[] TargetActors;
     }
 
     public class RoomOptions
     {
-        /// <summary>0 means no limit.</summary>
-        public int MaxPlayers;
-        public bool IsVisible = true;
         /// <summary>The new room's first properties.</summary>
         public Hashtable CustomRoomProperties;
-        public string[] CustomRoomPropertiesForLobby = new string[0];
     }
 
     /// <summary>Only named by the matchmaking callback; there are no friend lists here.</summary>
@@ -92,21 +71,16 @@ namespace Photon.Realtime
 
         /// <summary>False when nothing was sent (not in a room); the local copy changes when the server confirms.</summary>
         public bool SetCustomProperties(Hashtable propertiesToSet) => PhotonNetwork.SetProperties(RoomReference, ActorNumber, propertiesToSet, null);
-
-        public override string ToString() => "#" + ActorNumber + " '" + NickName + "'";
     }
 
     public class Room
     {
-        internal Room(string name, int maxPlayers)
+        internal Room(string name)
         {
             Name = name;
-            MaxPlayers = maxPlayers;
         }
 
         public string Name { get; }
-        public int MaxPlayers { get; }
-        public int PlayerCount => Players.Count;
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public Hashtable CustomProperties { get; } = new Hashtable();
         public int MasterClientId { get; internal set; }
@@ -119,8 +93,6 @@ namespace Photon.Realtime
         /// </summary>
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null, object webFlags = null)
             => PhotonNetwork.SetProperties(this, 0, propertiesToSet, expectedProperties);
-
-        public override string ToString() => "Room '" + Name + "' (" + PlayerCount + " players)";
     }
 
     public interface IInRoomCallbacks

@@ -18,8 +18,6 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
     public struct Rect
@@ -52,7 +50,7 @@ namespace UnityEngine
         }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { MiddleCenter = 4 }
 
     public class Texture2D : Object
     {
@@ -116,17 +114,12 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        internal readonly string kind;
-        internal readonly float value;
-
-        internal GUILayoutOption(string kind, float value)
+        internal GUILayoutOption()
         {
-            this.kind = kind;
-            this.value = value;
         }
     }
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8 }
+    public enum EventType { MouseUp = 1, Repaint = 7, Layout = 8 }
 
     public class Event
     {
@@ -147,8 +140,8 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
+        public static GUILayoutOption Width(float width) => new GUILayoutOption();
+        public static GUILayoutOption Height(float height) => new GUILayoutOption();
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Cell(text, style, false, null);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Cell(text, style, true, null);

@@ -11,36 +11,20 @@ namespace UnityEngine.UIElements
 
     public abstract class EventBase
     {
-        public VisualElement target { get; internal set; }
-        public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
 
-        public void StopPropagation() => isPropagationStopped = true;
-
-        public void StopImmediatePropagation()
-        {
-            isPropagationStopped = true;
-            isImmediatePropagationStopped = true;
-        }
+        public void StopImmediatePropagation() => isImmediatePropagationStopped = true;
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        public static T GetPooled() => new T();
     }
 
     public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; private set; }
         public T newValue { get; private set; }
 
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
-        {
-            var e = GetPooled();
-            e.previousValue = previousValue;
-            e.newValue = newValue;
-            return e;
-        }
+        public static ChangeEvent<T> GetPooled(T newValue) => new ChangeEvent<T> { newValue = newValue };
     }
 
     public class VisualElement
@@ -66,20 +50,16 @@ namespace UnityEngine.UIElements
 
         /// <summary>
         /// Dispatches like the UI Toolkit: trickle-down callbacks from the root to the target, then the others from the
-        /// target back up; StopPropagation ends it after the current element, StopImmediatePropagation at once.
+        /// target back up; StopImmediatePropagation ends it at once.
         /// </summary>
         public void SendEvent(EventBase e)
         {
-            e.target = this;
             var path = new List<VisualElement>();
             for (var el = this; el != null; el = el.parent) path.Insert(0, el);
             var order = path.Select(el => (el, TrickleDown.TrickleDown))
                 .Concat(Enumerable.Reverse(path).Select(el => (el, TrickleDown.NoTrickleDown)));
-            VisualElement current = null;
             foreach (var (el, phase) in order)
             {
-                if (e.isPropagationStopped && el != current) return;
-                current = el;
                 foreach (var cb in el._callbacks.Where(c => c.Phase == phase).ToList())
                 {
                     cb.Callback(e);
@@ -124,9 +104,6 @@ namespace UnityEngine.UIElements
         }
 
         public event Action clicked;
-
-        /// <summary>Stand-in only: a click on the button.</summary>
-        public void Click() => clicked?.Invoke();
     }
 
     public interface INotifyValueChanged<T>
@@ -163,9 +140,8 @@ namespace UnityEngine.UIElements
             set
             {
                 if (EqualityComparer<TValueType>.Default.Equals(_value, value)) return;
-                var previous = _value;
                 SetValueWithoutNotify(value);
-                SendEvent(ChangeEvent<TValueType>.GetPooled(previous, value));
+                SendEvent(ChangeEvent<TValueType>.GetPooled(value));
             }
         }
 
@@ -174,10 +150,6 @@ namespace UnityEngine.UIElements
 
     public class Toggle : BaseField<bool>
     {
-        public Toggle() : this(null)
-        {
-        }
-
         public Toggle(string label) : base(label)
         {
         }
@@ -185,10 +157,6 @@ namespace UnityEngine.UIElements
 
     public class DropdownField : BaseField<string>
     {
-        public DropdownField() : this(null, new List<string>(), -1)
-        {
-        }
-
         public DropdownField(string label, List<string> choices, int defaultIndex) : base(label)
         {
             this.choices = choices;
@@ -196,12 +164,6 @@ namespace UnityEngine.UIElements
         }
 
         public List<string> choices { get; set; }
-
-        public int index
-        {
-            get => choices.IndexOf(value);
-            set => this.value = value >= 0 && value < choices.Count ? choices[value] : null;
-        }
 
         /// <summary>Formats each choice in the opened list; the stored choices stay as they are.</summary>
         public Func<string, string> formatListItemCallback { get; set; }
@@ -220,10 +182,6 @@ namespace UnityEngine.UIElements
 
     public class Tab : VisualElement
     {
-        public Tab() : this(null)
-        {
-        }
-
         public Tab(string label)
         {
             this.label = label;
