@@ -98,12 +98,12 @@ namespace BepInEx.Bootstrap
         };
 
         /// <summary>
-        /// Stand-in only: loads every plug-in found in the DLLs under pluginsDir (Paths.PluginPath when null), each after
-        /// the present plug-ins it depends on, and returns them in load order.
+        /// Stand-in only: loads every plug-in found in the DLLs under Paths.PluginPath, each after the present plug-ins it
+        /// depends on.
         /// </summary>
-        public static List<PluginInfo> LoadPlugins(string pluginsDir = null)
+        public static void LoadPlugins()
         {
-            pluginsDir = Path.GetFullPath(pluginsDir ?? Paths.PluginPath);
+            string pluginsDir = Paths.PluginPath;
             PluginInfos.Clear();
             if (!_resolverAdded)
             {
@@ -142,7 +142,6 @@ namespace BepInEx.Bootstrap
             var visiting = new HashSet<string>();
             foreach (var guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal)) Visit(guid, found, visiting, order);
 
-            var loaded = new List<PluginInfo>();
             foreach (var info in order)
             {
                 var missing = info.Dependencies.FirstOrDefault(d =>
@@ -156,10 +155,10 @@ namespace BepInEx.Bootstrap
                 PluginInfos[info.Metadata.GUID] = info;
                 try
                 {
+                    // The plug-in's constructor sets info.Instance, before its Awake runs.
                     var host = new GameObject(info.Metadata.GUID);
                     UnityEngine.Object.DontDestroyOnLoad(host);
-                    info.Instance = (BaseUnityPlugin)host.AddComponent(types[info]);
-                    loaded.Add(info);
+                    host.AddComponent(types[info]);
                 }
                 catch (Exception e)
                 {
@@ -168,7 +167,6 @@ namespace BepInEx.Bootstrap
                 }
             }
             Log.LogMessage("Chainloader startup complete");
-            return loaded;
         }
 
         // Depth-first: a plug-in's present dependencies go into the order before it; a cycle is broken where it closes.
