@@ -22,14 +22,6 @@ namespace RandomTerrainEnhance.Tests
         private const string Cfg = "com.rteauthor.randomterrainenhance";
         private const string Bake = "config " + Cfg + " General \"Quick Toggle: Lightmap Baking (auto-synced)\" ";
 
-        /// <summary>The host selects the randomiser and boards; waits until every given player has generated the island.</summary>
-        private static void Run(Player host, params Player[] others)
-        {
-            host.Do("random on");
-            host.Do("board");
-            foreach (var p in others.Prepend(host)) p.WaitFor("生成校验清单", 60);
-        }
-
         private static string Text(List<string> lines) => string.Join("\n", lines);
 
         /// <summary>Waits until the text shows anywhere in what the player printed.</summary>
@@ -79,8 +71,8 @@ namespace RandomTerrainEnhance.Tests
 
             alice.Do("scene Airport");
             carol.Do("offline");
-            Run(alice);
-            Run(carol);
+            alice.Board();
+            carol.Board();
             Assert.Contains("Preserved registered Kiln campfire", Text(alice.Do("segment")));
             var views = alice.Do("views");
             Assert.Contains(views, v => v.StartsWith("Map/Caldera/Kiln Campfire"));
@@ -102,7 +94,7 @@ namespace RandomTerrainEnhance.Tests
             {
                 p.Do("offline");
                 p.Do(Bake + "false");
-                Run(p);
+                p.Board();
             }
             Assert.Contains(Calm, Text(alice.Do("storm SnowStorm 5")));
             Assert.DoesNotContain(Calm, Text(alice.Do("storm SnowStorm 40")));
@@ -123,7 +115,7 @@ namespace RandomTerrainEnhance.Tests
             using var bob = new Player("Bob", server);
             alice.Do("host Save");
             bob.Do("join Save");
-            Run(alice, bob);
+            alice.Board(bob);
             string Data(Player p, string file) => Path.Combine(p.Game, "PersistentData", file);
 
             bob.Do("save");

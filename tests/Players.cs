@@ -110,6 +110,17 @@ namespace RandomTerrainEnhance.Tests
             WaitFor("> echo ready", 60);
         }
 
+        /// <summary>This host selects the randomiser and boards; returns the run's seed once it and every given player
+        /// have generated the island.</summary>
+        public string Board(params Player[] clients)
+        {
+            Do("random on");
+            Send("board");
+            string seed = WaitFor("Generated the island from seed ").Split("seed ")[1].Split(':')[0];
+            foreach (var p in clients.Prepend(this)) p.WaitFor("生成校验清单已采集", 60);
+            return seed;
+        }
+
         public void Quit()
         {
             Send("quit");

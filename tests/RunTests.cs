@@ -52,17 +52,6 @@ namespace RandomTerrainEnhance.Tests
             }
         }
 
-        /// <summary>The host selects random and boards; returns the run's seed once every player has generated the island.</summary>
-        private static string Board(Player host, params Player[] clients)
-        {
-            host.Do("random on");
-            host.Send("board");
-            string seed = SeedOf(host);
-            foreach (var p in clients.Prepend(host)) p.WaitFor(Generated, 60);
-            return seed;
-        }
-
-        private static string SeedOf(Player p) => p.WaitFor("Generated the island from seed ").Split("seed ")[1].Split(':')[0];
 
         [Fact]
         public void HostRunSharesSettingsAndBakeThenGivesBakeBack()
@@ -75,7 +64,7 @@ namespace RandomTerrainEnhance.Tests
             bob.Do(TrBake + " false");
             alice.Do("host R");
             bob.Do("join R");
-            string seed = Board(alice, bob);
+            string seed = alice.Board(bob);
             Assert.Contains("Generated the island from seed " + seed + ":", bob.Output);
 
             var room = Room(bob);
@@ -141,7 +130,7 @@ namespace RandomTerrainEnhance.Tests
             alice.Do(Isolation + "true");
             alice.Do("host R");
             bob.Do("join R");
-            Board(alice, bob);
+            alice.Board(bob);
             var host = alice.Do("spawners");
             var client = bob.Do("spawners");
             Assert.Equal(host.Count, client.Count);
@@ -152,7 +141,7 @@ namespace RandomTerrainEnhance.Tests
 
             alice.Do("scene Airport");
             alice.Do(Isolation + "false");
-            Board(alice, bob);
+            alice.Board(bob);
             host = alice.Do("spawners");
             client = bob.Do("spawners");
             differ = host.Where((line, i) => line != client[i]).ToList();
@@ -171,7 +160,7 @@ namespace RandomTerrainEnhance.Tests
             Assert.Equal(first, Last(dave, "seed"));
 
             dave.Do("offline");
-            string seed = Board(dave);
+            string seed = dave.Board();
             var room = Room(dave);
             Assert.Contains("\"seed\":" + seed, room["roomMapSettings"]);
             Assert.StartsWith(seed + "|", room["RTE_gen"]);
@@ -235,7 +224,7 @@ namespace RandomTerrainEnhance.Tests
             bob.Do(QuickToggle + "false");
             alice.Do("host R");
             bob.Do("join R");
-            Board(alice, bob);
+            alice.Board(bob);
             Assert.Equal("false,false", Winds(alice));
             Assert.DoesNotContain(BakeApplied, alice.Output);
             Assert.EndsWith("= true", Last(bob, TrBake));
