@@ -351,8 +351,8 @@ namespace RandomTerrainEnhance.Tests
                 { list.Select(r => r.Id).ToArray(), list.Select(r => r.Name).ToArray(), list.Select(r => r.Count).ToArray(), list.Select(r => r.PosHash).ToArray(), 77, token } });
 
         private static void Result(int actor, string nick, int seed, string token = RoomSession.Token, object ids = null) =>
-            SyncCheck.OnPhotonEvent(new EventData { Code = SyncCheck.EV_RESULT, Sender = 1, CustomData = new object[]
-                { actor, nick, 10, 9, ids ?? new[] { 7 }, new[] { "Crates" }, new[] { 3, 1, 1 }, seed, "Crates (#7)", new[] { "雪山" }, token } });
+            SyncCheck.OnPhotonEvent(new EventData { Code = SyncCheck.EV_RESULT, Sender = 2, CustomData = new object[]
+                { actor, nick, 10, 5, ids ?? new[] { 7 }, new[] { "Crates" }, new[] { 3, 1, 1 }, seed, "Crates (#7)", new[] { "雪山" }, token } });
 
         private static string Row(SyncCheck.Mismatch m) => $"{m.Name} {m.HostCount}/{m.TheirCount} {m.PosDiff} {m.Biome}";
 
@@ -369,7 +369,7 @@ namespace RandomTerrainEnhance.Tests
             Local(Rec(1, "A", 3, 10, "海滩"), Rec(2, "B", 3, 20, "海滩"), Rec(3, "C", 2, 30, "雨林"), Rec(4, "D", 1, 40, "雨林"), Rec(5, "E", 2, 50, "雪山"));
             Check(2, RoomSession.Token, Rec(1, "A", 3, 10, null), Rec(2, "B", 3, 21, null), Rec(3, "C", 0, 30, null), Rec(9, "X", 1, 90, null), Rec(5, "E", 2, 50, null));
             var r = SyncCheck.Results[2];
-            Assert.Equal(("Actor2", 5, 1, "B (#2) · 海滩"), (r.Nick, r.Total, r.MatchCount, r.FirstDivergence));
+            Assert.Equal(("Actor2", 6, 2, "B (#2) · 海滩"), (r.Nick, r.Total, r.MatchCount, r.FirstDivergence));
             Assert.Equal(new[] { "C 2/0 False 雨林", "X 0/1 True ?", "D 1/0 True 雨林", "B 3/3 True 海滩" }, r.Mismatches.Select(Row));
         }
 
@@ -379,6 +379,8 @@ namespace RandomTerrainEnhance.Tests
             Begin();
             Result(1, "same seed", 77);
             Assert.Equal("Crates 3/1 True 雪山", Row(SyncCheck.Results[1].Mismatches.Single()));
+            // The broadcast carries only the first mismatches; the rate follows the full count.
+            Assert.Equal(50f, SyncCheck.Results[1].Rate);
             Result(1, "other seed", 78);
             Result(1, "other round", 77, "round-0");
             Result(1, "bad shape", 77, ids: new[] { "7" });

@@ -418,7 +418,7 @@ namespace RandomTerrainEnhance
                     HandleChecksum(ev.Sender,
                         (int[])data[0], (string[])data[1], (int[])data[2], (int[])data[3], (int)data[4]);
                 }
-                else if (ev.Code == EV_RESULT)
+                else if (ev.Code == EV_RESULT && ev.Sender != PhotonNetwork.LocalPlayer?.ActorNumber)
                 {
                     int resSeed = (int)data[7];
                     // A zero seed on either side disables this filter.
@@ -447,9 +447,8 @@ namespace RandomTerrainEnhance
                             PosDiff = badSt[i * 3 + 2] != 0,
                             Biome = badBio != null && i < badBio.Length ? badBio[i] : "",
                         });
-                    // The master also receives its own broadcast, since it goes to the whole room,
-                    // and stores the result again; the log key in MaybeLogAndToast keeps that
-                    // second copy from being logged twice.
+                    // The master's own broadcast comes back to it too, since it goes to the whole
+                    // room; it is skipped above, as the master already holds the uncut result.
                     StoreResult(res);
                     MaybeLogAndToast(res);
                 }
@@ -511,8 +510,8 @@ namespace RandomTerrainEnhance
             }
 
             // Example: the master has 100 spawners, the player sends 98 and 2 are absent on their
-            // side: total 100, 2 mismatches, MatchCount 98.
-            int total = Math.Max(_local.Count, ids.Length);
+            // side: total 100, 2 mismatches, MatchCount 98. A spawner only one side has counts once.
+            int total = _local.Select(r => r.Id).Union(ids).Count();
             var competitor = PhotonNetwork.CurrentRoom?.GetPlayer(senderActor);
             var res = new Result
             {
@@ -570,8 +569,8 @@ namespace RandomTerrainEnhance
         {
             if (r.Mismatches.Count == 0) return;
 
-            // The key combines actor, total, mismatch count and seed, so rebroadcasts and the
-            // master's own echo are not logged again, while a changed result is.
+            // The key combines actor, total, mismatch count and seed, so rebroadcasts are not
+            // logged again, while a changed result is.
             string key = $"{r.Actor}:{r.Total}:{r.Mismatches.Count}:{r.Seed}";
             if (_loggedResults.TryGetValue(r.Actor, out var last) && last == key) return;
             _loggedResults[r.Actor] = key;
@@ -602,7 +601,7 @@ namespace RandomTerrainEnhance
                 sb.AppendLine($"===== 随机地形增强 同步校验报告 {DateTime.Now:yyyy-MM-dd HH:mm:ss} =====");
                 sb.AppendLine($"本机: {PhotonNetwork.LocalPlayer?.NickName} (主机={PhotonNetwork.IsMasterClient})");
                 sb.AppendLine($"被检玩家: {r.Nick} (Actor {r.Actor})  种子: {r.Seed}");
-                sb.AppendLine($"spawner 总数 {r.Total}, {r.MatchCount} 一致, {r.Mismatches.Count} 项不同步 {r.Rate:F1}%");
+                sb.AppendLine($"spawner 总数 {r.Total}, {r.MatchCount} 一致, {r.Total - r.MatchCount} 项不同步 {r.Rate:F1}%");
                 sb.AppendLine($"首个分叉点: {r.FirstDivergence ?? "无"}");
                 sb.AppendLine($"---- 不同步明细 (按差异倒序) ----");
                 sb.AppendLine("Spawner (ID) | 译名 | 生态 | 主机成功数 | 对方成功数 | 位置");
@@ -739,10 +738,11 @@ namespace RandomTerrainEnhance
             public string FirstDivergence;
             public DateTime When;
             /// <summary>
-            /// Percentage of mismatches over Total: 5 mismatches out of 200 gives 2.5; a Total of
-            /// zero gives 0.
+            /// Percentage of spawners that do not match, over Total: 5 out of 200 gives 2.5; a Total
+            /// of zero gives 0. A broadcast copy holds at most 100 mismatches, so the count is taken
+            /// from MatchCount.
             /// </summary>
-            public float Rate => Total > 0 ? Mismatches.Count / (float)Total * 100f : 0f;
+            public float Rate => Total > 0 ? (Total - MatchCount) / (float)Total * 100f : 0f;
         }
     }
 }
