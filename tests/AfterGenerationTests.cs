@@ -351,7 +351,7 @@ namespace RandomTerrainEnhance.Tests
                 { list.Select(r => r.Id).ToArray(), list.Select(r => r.Name).ToArray(), list.Select(r => r.Count).ToArray(), list.Select(r => r.PosHash).ToArray(), 77, token } });
 
         private static void Result(int actor, string nick, int seed, string token = RoomSession.Token, object ids = null) =>
-            SyncCheck.OnPhotonEvent(new EventData { Code = SyncCheck.EV_RESULT, Sender = 2, CustomData = new object[]
+            SyncCheck.OnPhotonEvent(new EventData { Code = SyncCheck.EV_RESULT, Sender = 1, CustomData = new object[]
                 { actor, nick, 10, 5, ids ?? new[] { 7 }, new[] { "Crates" }, new[] { 3, 1, 1 }, seed, "Crates (#7)", new[] { "雪山" }, token } });
 
         private static string Row(SyncCheck.Mismatch m) => $"{m.Name} {m.HostCount}/{m.TheirCount} {m.PosDiff} {m.Biome}";

@@ -726,7 +726,7 @@ namespace RandomTerrainEnhance
                 if (alertList.Count > 0)
                 {
                     line.Add(new(Loc.T(", desynced: ", "，不同步玩家："), ColText));
-                    line.Add(new(string.Join(" | ", alertList.Select(r => Loc.T($"{Names.Truncate(r.Nick, 12)} {r.MatchCount}/{r.Total} match, {r.Total - r.MatchCount} desynced {r.Rate:F1}%", $"{Names.Truncate(r.Nick, 12)} {r.MatchCount}/{r.Total} 一致，{r.Total - r.MatchCount} 项不同步 {r.Rate:F1}%"))), ColRed));
+                    line.Add(new(string.Join(" | ", alertList.Select(r => Loc.T($"{Names.Truncate(r.Nick, 12)} {r.MatchCount}/{r.Total} match, {r.Desynced} desynced {r.Rate:F1}%", $"{Names.Truncate(r.Nick, 12)} {r.MatchCount}/{r.Total} 一致，{r.Desynced} 项不同步 {r.Rate:F1}%"))), ColRed));
                 }
                 if (synced.Count > 0)
                 {
@@ -752,7 +752,7 @@ namespace RandomTerrainEnhance
                         // [A·B][4][3.5%]".
                         var bio = r.Mismatches.Select(m => Loc.Biome(SyncCheck.BiomeOfSegmentName(m.Biome ?? ""))).Where(b => !string.IsNullOrEmpty(b) && b != "?").Distinct().Take(3).ToList();
                         string biomes = bio.Count > 0 ? $" [{string.Join("·", bio)}]" : "";
-                        return Loc.T($"{Names.Truncate(r.Nick, 10)}{biomes}[{r.Total - r.MatchCount}][{r.Rate:F1}%]", $"{Names.Truncate(r.Nick, 10)}{biomes}[{r.Total - r.MatchCount}项][{r.Rate:F1}%]");
+                        return Loc.T($"{Names.Truncate(r.Nick, 10)}{biomes}[{r.Desynced}][{r.Rate:F1}%]", $"{Names.Truncate(r.Nick, 10)}{biomes}[{r.Desynced}项][{r.Rate:F1}%]");
                     }).ToArray();
 
                     var cur = withMismatch[_tabIndex];

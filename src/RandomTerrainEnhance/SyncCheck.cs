@@ -29,7 +29,7 @@ namespace RandomTerrainEnhance
     /// 生成后同步校验：
     /// · 每个客户端生成地图完成后，采集所有场景物体 Spawner(Clone) 的 ID 清单；
     /// · 非主机把清单上报给主机，主机与本机比对，找出缺失/多出/数量或位置不同的生成点；
-    /// · 主机比对后向全房间广播校验结果（事件码 162），各客户端写本地日志，不同步率超阈值时主机弹出提示；
+    /// · 主机比对后向其他玩家广播校验结果（事件码 162），各客户端写本地日志，不同步率超阈值时主机弹出提示；
     /// · 主机每 60 秒重播有差异的结果。
     /// 上报事件 161：{int[] ids, string[] names, int[] counts, int[] poses, int seed, [5] token}
     /// 结果事件 162：{int actor, string nick, int total, int matches, int[] badIds, string[] badNames,
@@ -43,7 +43,7 @@ namespace RandomTerrainEnhance
         /// </summary>
         public const byte EV_CHECK  = 161;
         /// <summary>
-        /// Event code for a diff result sent to the whole room; the token sits at index 10 of the
+        /// Event code for a diff result sent to the other players; the token sits at index 10 of the
         /// payload.
         /// </summary>
         public const byte EV_RESULT = 162;
@@ -418,7 +418,7 @@ namespace RandomTerrainEnhance
                     HandleChecksum(ev.Sender,
                         (int[])data[0], (string[])data[1], (int[])data[2], (int[])data[3], (int)data[4]);
                 }
-                else if (ev.Code == EV_RESULT && ev.Sender != PhotonNetwork.LocalPlayer?.ActorNumber)
+                else if (ev.Code == EV_RESULT)
                 {
                     int resSeed = (int)data[7];
                     // A zero seed on either side disables this filter.
@@ -447,8 +447,7 @@ namespace RandomTerrainEnhance
                             PosDiff = badSt[i * 3 + 2] != 0,
                             Biome = badBio != null && i < badBio.Length ? badBio[i] : "",
                         });
-                    // The master's own broadcast comes back to it too, since it goes to the whole
-                    // room; it is skipped above, as the master already holds the uncut result.
+                    // The master sends results to the others only, so it keeps its own uncut copy.
                     StoreResult(res);
                     MaybeLogAndToast(res);
                 }
@@ -558,9 +557,9 @@ namespace RandomTerrainEnhance
             var nms_bio = top.Select(m => m.Biome ?? "").ToArray();
             // Order must match the indices read in OnPhotonEvent, with the token last at index 10.
             object[] data = { r.Actor, r.Nick, r.Total, r.MatchCount, ids, nms, stats, r.Seed, r.FirstDivergence, nms_bio, tok };
-            // 廣播給全房間（含主機自己）：主機換主後接手重播也靠這個。Others 只能送給別人。
+            // 廣播給其他玩家：主機換主後接手重播也靠這個。主機自己已有未截斷的結果，不再收回截斷的副本。
             PhotonNetwork.RaiseEvent(SyncCheck.EV_RESULT, data,
-                new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
+                new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         }
 
         private static readonly Dictionary<int, string> _loggedResults = new();
@@ -601,7 +600,7 @@ namespace RandomTerrainEnhance
                 sb.AppendLine($"===== 随机地形增强 同步校验报告 {DateTime.Now:yyyy-MM-dd HH:mm:ss} =====");
                 sb.AppendLine($"本机: {PhotonNetwork.LocalPlayer?.NickName} (主机={PhotonNetwork.IsMasterClient})");
                 sb.AppendLine($"被检玩家: {r.Nick} (Actor {r.Actor})  种子: {r.Seed}");
-                sb.AppendLine($"spawner 总数 {r.Total}, {r.MatchCount} 一致, {r.Total - r.MatchCount} 项不同步 {r.Rate:F1}%");
+                sb.AppendLine($"spawner 总数 {r.Total}, {r.MatchCount} 一致, {r.Desynced} 项不同步 {r.Rate:F1}%");
                 sb.AppendLine($"首个分叉点: {r.FirstDivergence ?? "无"}");
                 sb.AppendLine($"---- 不同步明细 (按差异倒序) ----");
                 sb.AppendLine("Spawner (ID) | 译名 | 生态 | 主机成功数 | 对方成功数 | 位置");
@@ -738,11 +737,14 @@ namespace RandomTerrainEnhance
             public string FirstDivergence;
             public DateTime When;
             /// <summary>
-            /// Percentage of spawners that do not match, over Total: 5 out of 200 gives 2.5; a Total
-            /// of zero gives 0. A broadcast copy holds at most 100 mismatches, so the count is taken
-            /// from MatchCount.
+            /// Spawners that do not match. A broadcast copy holds at most 100 mismatches, so this is
+            /// taken from MatchCount, not from Mismatches.
             /// </summary>
-            public float Rate => Total > 0 ? (Total - MatchCount) / (float)Total * 100f : 0f;
+            public int Desynced => Total - MatchCount;
+            /// <summary>
+            /// Percentage of Desynced over Total: 5 out of 200 gives 2.5; a Total of zero gives 0.
+            /// </summary>
+            public float Rate => Total > 0 ? Desynced / (float)Total * 100f : 0f;
         }
     }
 }
