@@ -23,7 +23,7 @@ using Zorro.Core;
 namespace RandomTerrainEnhance
 {
     /// <summary>
-    /// ViewID 对齐（V4 路径）。
+    /// ViewID 对齐。
     /// 1. 生成物：主机扫描未分配 view 时按 PropSpawner 路径哈希生成分段表并写入房间属性；
     ///    客户端在 UpdateRequiredViewIDs 前按分段表把主机的 ViewID 映射到本地对象，
     ///    分段数或哈希不一致、或出现异常即回退原逻辑。
@@ -676,7 +676,7 @@ namespace RandomTerrainEnhance
                     else local[h] = all[i];
                 }
 
-                int mapped = 0, ok = 0, unmatched = 0;
+                int mapped = 0, corrected = 0, unmatched = 0;
                 // Walks the host table as hash/ID pairs; a trailing odd entry is ignored.
                 for (int i = 0; i + 1 < arr.Length; i += 2)
                 {
@@ -699,7 +699,7 @@ namespace RandomTerrainEnhance
                         if (occupant != null && occupant != v) occupant.ViewID = 0;
                         v.ViewID = 0; // 先归 0，切 ID 才会进注册表
                         v.ViewID = hostId;
-                        ok++;
+                        corrected++;
                     }
                 }
 
@@ -707,11 +707,11 @@ namespace RandomTerrainEnhance
                 // run.
                 _applied = true;
                 Plugin.Log.LogInfo(
-                    $"{Plugin.TAG} 固定物 ViewID 对齐完成: 匹配 {mapped}/{arr.Length / 2}, 校正 {ok} 个, 未匹配 {unmatched}, 本机路径冲突 {duplicateKeys.Count}");
-                if (ok > 0)
+                    $"{Plugin.TAG} 固定物 ViewID 对齐完成: 匹配 {mapped}/{arr.Length / 2}, 校正 {corrected} 个, 未匹配 {unmatched}, 本机路径冲突 {duplicateKeys.Count}");
+                if (corrected > 0)
                     Gui.AddToast(Loc.T(
-                        $"[{Plugin.NAME_EN}] Corrected ViewID misalignment for {ok} scene object(s) (statues/fixed items)",
-                        $"{Plugin.TAG} 已校正 {ok} 个固定物的 ViewID 错位（雕像/固定物品）"));
+                        $"[{Plugin.NAME_EN}] Corrected ViewID misalignment for {corrected} scene object(s) (statues/fixed items)",
+                        $"{Plugin.TAG} 已校正 {corrected} 个固定物的 ViewID 错位（雕像/固定物品）"));
             }
             catch (Exception ex)
             {
