@@ -69,11 +69,11 @@ namespace PeakCompatibility
                 }
                 var destroy = AccessTools.DeclaredMethod(typeof(PhotonNetwork), "Destroy",
                     new[] { typeof(PhotonView) });
-                var source = AccessTools.DeclaredMethod(typeof(CampfireCleanupGuard),
+                var guard = AccessTools.DeclaredMethod(typeof(CampfireCleanupGuard),
                     nameof(DestroyUnlessProtected));
                 var transpiler = AccessTools.DeclaredMethod(typeof(CampfireCleanupGuard),
                     nameof(Transpile));
-                if (destroy == null || source == null || transpiler == null)
+                if (destroy == null || guard == null || transpiler == null)
                 {
                     State = "Skipped: Photon destroy signature changed";
                     log("[CampfireCleanup] " + State);
@@ -112,8 +112,6 @@ namespace PeakCompatibility
 
         private static IEnumerable<CodeInstruction> Transpile(IEnumerable<CodeInstruction> instructions)
         {
-            var originalDestroy = AccessTools.DeclaredMethod(typeof(PhotonNetwork), "Destroy",
-                new[] { typeof(PhotonView) });
             var guard = AccessTools.DeclaredMethod(typeof(CampfireCleanupGuard),
                 nameof(DestroyUnlessProtected));
             var list = instructions.ToList();
@@ -145,9 +143,9 @@ namespace PeakCompatibility
             // Matches either the plain network destroy or a same-named static guard from one of
             // the two listed assemblies, so this patch can chain after an equivalent guard already
             // placed in the IL.
-            var outer = AccessTools.DeclaredMethod(typeof(PhotonNetwork), "Destroy",
+            var destroy = AccessTools.DeclaredMethod(typeof(PhotonNetwork), "Destroy",
                 new[] { typeof(PhotonView) });
-            if (instruction.Calls(outer)) return true;
+            if (instruction.Calls(destroy)) return true;
 
             var method = instruction.operand as MethodInfo;
             if (method == null || method.Name != "DestroyUnlessProtected") return false;
