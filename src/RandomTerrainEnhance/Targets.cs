@@ -140,7 +140,7 @@ namespace RandomTerrainEnhance
     public sealed class TrTarget : ITerrainTarget
     {
         public string Id => "TR";
-        public string Guid => "com.snosz.terrainrandomiser";
+        public string Guid => Plugin.TR_GUID;
         public string NameEn => "TerrainRandomiser";
         public string NameZh => "地形随机器";
         /// <summary>

@@ -166,7 +166,7 @@ namespace RandomTerrainEnhance
         /// </summary>
         internal static void Install(Harmony harmony)
         {
-            if (!Chainloader.PluginInfos.TryGetValue("com.snosz.terrainrandomiser", out var info)
+            if (!Chainloader.PluginInfos.TryGetValue(Plugin.TR_GUID, out var info)
                 || info.Metadata.Version.ToString() != "1.2.0"
                 || info.Instance == null)
             {
@@ -180,7 +180,7 @@ namespace RandomTerrainEnhance
             var vendorType = vendor.GetType();
             // A Harmony instance under the add-on's own ID, so patches put back by the rollback in
             // the catch are owned by that ID again.
-            var local = new Harmony("com.snosz.terrainrandomiser");
+            var local = new Harmony(Plugin.TR_GUID);
             // Undo records: detached holds removed add-on patches, and added holds patches this
             // class registered.
             var detached = new List<(MethodBase target, HarmonyPatchType kind, Patch patch)>();
@@ -206,7 +206,7 @@ namespace RandomTerrainEnhance
                 // its listener collections below cannot be trusted.
                 if (propertyManager == null
                     || (string)RequiredField(propertyManager.GetType(), "modGUID")
-                        .GetValue(propertyManager) != "com.snosz.terrainrandomiser")
+                        .GetValue(propertyManager) != Plugin.TR_GUID)
                 {
                     throw new InvalidOperationException("TerrainRandomiser's property manager was not initialized.");
                 }
@@ -321,37 +321,37 @@ namespace RandomTerrainEnhance
                 var sync = RequiredMethod(vendorType, "SyncWithClients");
                 // KeepSessionSync always returns false, so the add-on's own client sync never
                 // runs; room properties carry the settings instead.
-                AddPatch(sync, HarmonyPatchType.Prefix, Handler(nameof(KeepSessionSync)), 400, null, null);
+                AddPatch(sync, HarmonyPatchType.Prefix, Handler(nameof(KeepSessionSync)), Priority.Normal, null, null);
 
                 var views = RequiredMethod(vendorType, "SendViewIDsToClients");
                 // Replaces the add-on's view-ID send with PublishViews, which writes the IDs to
                 // room properties tagged with the round token.
-                AddPatch(views, HarmonyPatchType.Prefix, Handler(nameof(PublishViews)), 0, null, null);
+                AddPatch(views, HarmonyPatchType.Prefix, Handler(nameof(PublishViews)), Priority.Last, null, null);
 
                 var load = RequiredMethod(typeof(Peak.Quicksave), "LoadSavedGameScene");
                 // Runs before the game loads a quicksaved scene, so _restore is ready before the
                 // island and any new room exist.
-                AddPatch(load, HarmonyPatchType.Prefix, Handler(nameof(LoadSavedRun)), 400, null, null);
+                AddPatch(load, HarmonyPatchType.Prefix, Handler(nameof(LoadSavedRun)), Priority.Normal, null, null);
 
                 var save = RequiredMethod(typeof(Peak.Quicksave), "SaveNow");
-                AddPatch(save, HarmonyPatchType.Postfix, Handler(nameof(SaveRun)), 400, null, null);
+                AddPatch(save, HarmonyPatchType.Postfix, Handler(nameof(SaveRun)), Priority.Normal, null, null);
 
                 var host = RequiredMethod(typeof(Peak.Network.NetworkingUtilities), "HostRoomOptions");
                 // Lets a room hosted during a resume start out with the restored round's
                 // properties.
-                AddPatch(host, HarmonyPatchType.Postfix, Handler(nameof(IncludeRestoreInNewRoom)), 400, null, null);
+                AddPatch(host, HarmonyPatchType.Postfix, Handler(nameof(IncludeRestoreInNewRoom)), Priority.Normal, null, null);
 
                 var seedUi = RequiredMethod(_uiManager.FieldType, "OnRandomSeedPressed");
                 // The prefix saves UnityEngine.Random's state and the finalizer restores it, even
                 // if the handler throws, so pressing the seed button leaves the global random
                 // sequence unchanged.
-                AddPatch(seedUi, HarmonyPatchType.Prefix, Handler(nameof(SeedUiPrefix)), 400, null, null);
-                AddPatch(seedUi, HarmonyPatchType.Finalizer, Handler(nameof(SeedUiFinalizer)), 400, null, null);
+                AddPatch(seedUi, HarmonyPatchType.Prefix, Handler(nameof(SeedUiPrefix)), Priority.Normal, null, null);
+                AddPatch(seedUi, HarmonyPatchType.Finalizer, Handler(nameof(SeedUiFinalizer)), Priority.Normal, null, null);
 
                 var nativeStart = RequiredMethod(typeof(AirportCheckInKiosk), "LoadIslandMaster");
                 // Blocks the game's own island load while a launch is pending, so only Launch's
                 // RPC starts the island.
-                AddPatch(nativeStart, HarmonyPatchType.Prefix, Handler(nameof(AllowNativeLaunch)), 400, null, null);
+                AddPatch(nativeStart, HarmonyPatchType.Prefix, Handler(nameof(AllowNativeLaunch)), Priority.Normal, null, null);
 
                 // Walks backwards because RemoveAt shifts later entries; only delegates whose
                 // method comes from the add-on's assembly are removed.
@@ -390,7 +390,7 @@ namespace RandomTerrainEnhance
 
             // Records target and method only after Register returns, so the catch unpatches only
             // what was actually registered.
-            void AddPatch(MethodBase target, HarmonyPatchType kind, MethodInfo method, int priority = 400,
+            void AddPatch(MethodBase target, HarmonyPatchType kind, MethodInfo method, int priority = Priority.Normal,
                 string[] before = null, string[] after = null)
             {
                 Register(harmony, target, kind, method, priority, before, after);
@@ -408,16 +408,16 @@ namespace RandomTerrainEnhance
             if (info == null)
                 yield break;
             foreach (var patch in info.Prefixes
-                .Where(p => p.owner == "com.snosz.terrainrandomiser"))
+                .Where(p => p.owner == Plugin.TR_GUID))
                 yield return (target, HarmonyPatchType.Prefix, patch);
             foreach (var patch in info.Postfixes
-                .Where(p => p.owner == "com.snosz.terrainrandomiser"))
+                .Where(p => p.owner == Plugin.TR_GUID))
                 yield return (target, HarmonyPatchType.Postfix, patch);
             foreach (var patch in info.Transpilers
-                .Where(p => p.owner == "com.snosz.terrainrandomiser"))
+                .Where(p => p.owner == Plugin.TR_GUID))
                 yield return (target, HarmonyPatchType.Transpiler, patch);
             foreach (var patch in info.Finalizers
-                .Where(p => p.owner == "com.snosz.terrainrandomiser"))
+                .Where(p => p.owner == Plugin.TR_GUID))
                 yield return (target, HarmonyPatchType.Finalizer, patch);
         }
 
@@ -595,7 +595,7 @@ namespace RandomTerrainEnhance
             // The two properties that announce a round; Launch and IncludeRestoreInNewRoom both
             // use this same set.
             var values = new Hashtable();
-            values.Add("TR_activeRun", run.Token);
+            values.Add(TrSession.RoomKey, run.Token);
             values.Add(SettingsKey, JsonConvert.SerializeObject(run.Settings));
             return values;
         }
@@ -603,7 +603,7 @@ namespace RandomTerrainEnhance
         private static string RoomToken()
         {
             // Null when there is no room or when the property is missing or not a string.
-            return PhotonNetwork.CurrentRoom?.CustomProperties?["TR_activeRun"] as string;
+            return PhotonNetwork.CurrentRoom?.CustomProperties?[TrSession.RoomKey] as string;
         }
 
         /// <summary>
@@ -670,9 +670,9 @@ namespace RandomTerrainEnhance
                     }
                     // A token matching the quicksaved round reuses that object, and keepViews then
                     // spares its view state from being reset.
-                    var restored = _restore?.Token == token ? _restore : new Round(token, settings, room);
-                    restored.Room = room;
-                    SetRound(restored, restored == _restore);
+                    var round = _restore?.Token == token ? _restore : new Round(token, settings, room);
+                    round.Room = room;
+                    SetRound(round, round == _restore);
                 }
                 catch (JsonException error)
                 {
@@ -764,11 +764,11 @@ namespace RandomTerrainEnhance
                 return;
             run.Room.SetCustomProperties(new Hashtable
             {
-                { "TR_activeRun", null },
+                { TrSession.RoomKey, null },
                 { SettingsKey, null },
                 { ViewsRunKey, null },
                 { ViewsKey, null }
-            }, PhotonNetwork.OfflineMode ? null : new Hashtable { { "TR_activeRun", run.Token } });
+            }, PhotonNetwork.OfflineMode ? null : new Hashtable { { TrSession.RoomKey, run.Token } });
         }
 
         /// <summary>
@@ -848,7 +848,7 @@ namespace RandomTerrainEnhance
                 {
                     { ViewsRunKey, token },
                     { ViewsKey, __0.ToArray() }
-                }, PhotonNetwork.OfflineMode ? null : new Hashtable { { "TR_activeRun", token } });
+                }, PhotonNetwork.OfflineMode ? null : new Hashtable { { TrSession.RoomKey, token } });
             }
             return false;
         }
@@ -972,16 +972,16 @@ namespace RandomTerrainEnhance
         {
             // The airport scene's handle is captured so that any reload, even of the same scene,
             // stops the launch.
-            var airportHandle = (int)SceneManager.GetActiveScene().handle;
+            var airportHandle = SceneManager.GetActiveScene().handle;
             var departed = false;
-            var owned = false;
+            var published = false;
 
             bool StillLaunching()
             {
                 return _pending == run
                     && run.Room == PhotonNetwork.CurrentRoom
                     && PhotonNetwork.IsMasterClient
-                    && SceneManager.GetActiveScene().handle == (SceneHandle)airportHandle
+                    && SceneManager.GetActiveScene().handle == airportHandle
                     && boardingPass != null
                     && boardingPass.isOpen
                     && boardingPass.kiosk != null
@@ -1000,11 +1000,11 @@ namespace RandomTerrainEnhance
                 SetRound(run);
                 // SetCustomProperties reports false when the properties were not sent; nothing was
                 // published then, and finally only drops the local round.
-                owned = run.Room.SetCustomProperties(Options(run), null);
-                if (!owned)
+                published = run.Room.SetCustomProperties(Options(run), null);
+                if (!published)
                     yield break;
-                var prepared = Time.realtimeSinceStartup + 2f;
-                while (StillLaunching() && !RoomPrepared() && Time.realtimeSinceStartup < prepared)
+                var prepareDeadline = Time.realtimeSinceStartup + 2f;
+                while (StillLaunching() && !RoomPrepared() && Time.realtimeSinceStartup < prepareDeadline)
                     yield return null;
                 if (!StillLaunching())
                     yield break;
@@ -1013,8 +1013,8 @@ namespace RandomTerrainEnhance
                     // The forced preparation is tried only once the room shows this token.
                     if (RoomToken() == run.Token)
                         Plugin.PrepareRun(true);
-                    var settled = Time.realtimeSinceStartup + 1f;
-                    while (StillLaunching() && !RoomPrepared() && Time.realtimeSinceStartup < settled)
+                    var settleDeadline = Time.realtimeSinceStartup + 1f;
+                    while (StillLaunching() && !RoomPrepared() && Time.realtimeSinceStartup < settleDeadline)
                         yield return null;
                 }
                 if (!StillLaunching() || !RoomPrepared())
@@ -1038,7 +1038,7 @@ namespace RandomTerrainEnhance
                     _pending = null;
                 if (!departed)
                 {
-                    if (owned)
+                    if (published)
                         Retire(run);
                     else if (_round == run)
                         SetRound(null);
