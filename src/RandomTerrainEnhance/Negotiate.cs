@@ -89,8 +89,8 @@ namespace RandomTerrainEnhance
         }
 
         // A player is ready once it reports this run's token; the local player always is.
-        private static bool Ready(Photon.Realtime.Player player, string t) =>
-            player != null && (player.IsLocal || Plugin.ParsePlayer(player).RunToken == t);
+        private static bool Ready(Photon.Realtime.Player player, string token) =>
+            player != null && (player.IsLocal || Plugin.ParsePlayer(player).RunToken == token);
 
         public static bool EveryClientReady(string token)
         {
@@ -114,11 +114,11 @@ namespace RandomTerrainEnhance
         public static string BuildPayload(string token)
         {
             var bake = Plugin.GetLocalBake();
-            // The field order is fixed: TR version, wind version, bake ("?" when unknown), a fixed
-            // string, bake-forced, TFA version, two "-" fields, TFA lighting, scene guard, then
+            // The field order is fixed: TR version, wind version, bake ("?" when unknown), this
+            // mod's version, bake-forced, TFA version, two "-" fields, TFA lighting, scene guard, then
             // the token. Any "|" in the lighting value becomes "/" so it cannot split the payload.
             return string.Join("|", Targets.TR.Version ?? "-", Plugin.WindVersion ?? "-",
-                bake == null ? "?" : (bake.Value ? "1" : "0"), "1.0.21",
+                bake == null ? "?" : (bake.Value ? "1" : "0"), Plugin.VERSION,
                 Plugin.BakeForced ? "1" : "0", Arbiter.TfaVersion ?? "-", "-", "-",
                 LocalMods.TfaLightingToken().Replace('|', '/'),
                 (Plugin.EnableSceneGuard != null && Plugin.EnableSceneGuard.Value) ? "1" : "0",
@@ -136,17 +136,17 @@ namespace RandomTerrainEnhance
         {
             // A change to either prop-view key asks RefreshRoom for a full refresh; any other
             // change passes false.
-            TrCompatibility.RefreshRoom(propertiesThatChanged.ContainsKey("TR_propViewsRun") ||
+            TrCompatibility.RefreshRoom(propertiesThatChanged.ContainsKey(TrCompatibility.ViewsRunKey) ||
                 propertiesThatChanged.ContainsKey("propViews"));
-            if (propertiesThatChanged.ContainsKey("TR_activeRun") ||
-                propertiesThatChanged.ContainsKey("RTE_run"))
+            if (propertiesThatChanged.ContainsKey(TrSession.RoomKey) ||
+                propertiesThatChanged.ContainsKey(TrSession.OptionsKey))
                 Plugin.Instance?.MaintainRoomSession();
             Gui.Invalidate();
         }
         public void OnPlayerPropertiesUpdate(Player targetPlayer, ExitGames.Client.Photon.Hashtable changedProps)
         {
             // When a player's RTE property changes, only the master client re-runs PrepareRun.
-            if (changedProps.ContainsKey("RTE") && PhotonNetwork.IsMasterClient) Plugin.PrepareRun(false);
+            if (changedProps.ContainsKey(Plugin.PROP_PLAYER) && PhotonNetwork.IsMasterClient) Plugin.PrepareRun(false);
             Gui.Invalidate();
         }
         public void OnMasterClientSwitched(Player newMasterClient)

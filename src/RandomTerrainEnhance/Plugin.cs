@@ -39,13 +39,11 @@ namespace RandomTerrainEnhance
         public const string VERSION = "1.0.21";
         public const string TAG = "[地形增强]";
 
-        // 对外标识（英文化只改显示名，这些保持不变）
         // 对外标识（公共 API）保持英文，不随显示名改动
         public const string NAME_EN = "RandomTerrainEnhance";
         public const string NAME_ZH = "随机地形增强";
         public const string LOG_DIR = "随机地形增强";
 
-        // 外部模组 GUID（随常量保持英文原名）
         // 外部模组 GUID / Photon 属性键（英文原名）
         public const string TR_GUID = "com.snosz.terrainrandomiser";
         public const string TFA_GUID = "com.tfaauthor.peak.truefinalascent";
@@ -463,7 +461,7 @@ namespace RandomTerrainEnhance
             // room, so stale data cannot mix with the new run.
             var offer = new Hashtable
             {
-                { "RTE_run", token },
+                { TrSession.OptionsKey, token },
                 { PROP_ROOM_BAKE, GetLocalBake() },
                 { target.Keys.Fix, fixWanted && ready },
                 { target.Keys.ViewFix, viewFixWanted && ready },
@@ -495,7 +493,7 @@ namespace RandomTerrainEnhance
             var room = PhotonNetwork.CurrentRoom;
             // The room belongs to this session if its run token matches, or if no token is visible
             // yet but this instance offered that very room with this token.
-            string roomToken = room?.CustomProperties?["RTE_run"] as string;
+            string roomToken = room?.CustomProperties?[TrSession.OptionsKey] as string;
             bool activeRoom = room != null && (roomToken == token
                 || (roomToken == null && ReferenceEquals(_offeredRoom, room) && _offeredToken == token));
             _offeredRoom = null;
@@ -514,11 +512,11 @@ namespace RandomTerrainEnhance
 
             if (activeRoom && TrSession.InOnlineRoom && PhotonNetwork.IsMasterClient)
             {
-                var clear = new Hashtable { { "RTE_run", null }, { Plugin.PROP_ROOM_BAKE, null } };
+                var clear = new Hashtable { { TrSession.OptionsKey, null }, { PROP_ROOM_BAKE, null } };
                 foreach (string key in Targets.TR.Keys.All()) clear[key] = null;
                 // The expected-value table makes the clear apply only while RTE_run still equals
                 // this token, so a newer run's properties are not wiped.
-                room.SetCustomProperties(clear, new Hashtable { { "RTE_run", token } });
+                room.SetCustomProperties(clear, new Hashtable { { TrSession.OptionsKey, token } });
             }
 
             // An entry is restored only if it still holds the forced value; a value the player
