@@ -339,7 +339,7 @@ namespace RandomTerrainEnhance
             // The RTE baseline starts at 1.0.21 rather than null, so a player reporting a lower
             // RTE version is marked behind even when nobody has a newer one; higher reported
             // versions raise it.
-            var latestRte = SafeVer("1.0.21");
+            var latestRte = SafeVer(Plugin.VERSION);
             // Each component keeps the highest parsed version over all infos, skipping missing or
             // unparsable ones; TR versions 2.1.0, 2.3.0 and null give latestTr 2.3.0.
             foreach (var i in infos.Values)
@@ -464,8 +464,8 @@ namespace RandomTerrainEnhance
             }
             // Rates below the configured threshold show green and the rest red; the text reads
             // like [biome][7.5%].
-            bool alert = rate < Plugin.AlertThreshold.Value;
-            return new($"[{label}][{rate:F1}%]", alert ? ColGreen : ColRed);
+            bool belowThreshold = rate < Plugin.AlertThreshold.Value;
+            return new($"[{label}][{rate:F1}%]", belowThreshold ? ColGreen : ColRed);
         }
 
         /// <summary>
@@ -561,10 +561,10 @@ namespace RandomTerrainEnhance
             if (WindShelter.Enable != null && WindShelter.Enable.Value && Plugin.WindVersion == null)
             {
                 // 房间烘焙设置优先，没有才看本地
-                var shelterBakeForced = Plugin.GetRoomBake() ?? Plugin.GetLocalBake();
+                var shelterBake = Plugin.GetRoomBake() ?? Plugin.GetLocalBake();
                 // Active only during a TrSession with bake known to be false; an unknown bake
                 // value leaves it inactive.
-                bool active = TrSession.Active && shelterBakeForced == false;
+                bool active = TrSession.Active && shelterBake == false;
                 AddSetting(Loc.T("Storm shelter", "风暴遮蔽"), new(Loc.T("—", "—"), ColGray),
                     new(active ? Loc.T("raycast", "射线") : Loc.T("—", "—"), active ? ColGold : ColGray), Loc.T("Uses an upwind raycast in random-terrain runs with baking off", "随机地形局且烘焙关闭时使用上风射线"), ColGray);
             }

@@ -159,10 +159,9 @@ namespace RandomTerrainEnhance
             // Segments covered by BiomeOrder use its name; values 3, 4 and 5 beyond it get fixed
             // late-stage names; anything else goes through Names.SegmentZh on the value's string
             // form.
-            string zh = (val >= 0 && val < BiomeOrder.Count) ? BiomeOrder[val]
+            CurrentBiomeZh = (val >= 0 && val < BiomeOrder.Count) ? BiomeOrder[val]
                       : val == 3 ? "火山" : val == 4 ? "熔炉" : val == 5 ? "顶峰"
                       : Names.SegmentZh(obj.ToString());
-            CurrentBiomeZh = zh;
             // CurrentBiomeZh is updated on every tick, but the GUI is only invalidated when the
             // segment number changes.
             if (val == _lastSegment) return;
@@ -424,12 +423,11 @@ namespace RandomTerrainEnhance
                     // A zero seed on either side disables this filter.
                     if (LocalSeed != 0 && resSeed != 0 && resSeed != LocalSeed) return; // 另一局的旧结果
 
-                    string divergence = (string)data[8];
                     var res = new Result
                     {
                         Actor = (int)data[0], Nick = (string)data[1],
                         Total = (int)data[2], MatchCount = (int)data[3],
-                        Seed = (int)data[7], FirstDivergence = divergence, When = DateTime.Now,
+                        Seed = resSeed, FirstDivergence = (string)data[8], When = DateTime.Now,
                     };
                     var badIds = (int[])data[4];
                     var badNms = (string[])data[5];
@@ -497,10 +495,10 @@ namespace RandomTerrainEnhance
             // Filtering _local keeps the master's list order, so the first divergence is the
             // earliest differing spawner in that order; ids present only on the other side are
             // never chosen.
-            var bestLocals = _local.Where(r => badIds.Contains(r.Id)).ToList();
-            if (bestLocals.Count > 0)
+            var badLocals = _local.Where(r => badIds.Contains(r.Id)).ToList();
+            if (badLocals.Count > 0)
             {
-                var picked = bestLocals[0];
+                var picked = badLocals[0];
                 // The short id is the hash as unsigned modulo 10000: id -5 becomes 4294967291 and
                 // shows as #7291.
                 firstDiv = string.IsNullOrEmpty(picked.Biome)
@@ -511,11 +509,11 @@ namespace RandomTerrainEnhance
             // Example: the master has 100 spawners, the player sends 98 and 2 are absent on their
             // side: total 100, 2 mismatches, MatchCount 98. A spawner only one side has counts once.
             int total = _local.Select(r => r.Id).Union(ids).Count();
-            var competitor = PhotonNetwork.CurrentRoom?.GetPlayer(senderActor);
+            var player = PhotonNetwork.CurrentRoom?.GetPlayer(senderActor);
             var res = new Result
             {
                 Actor = senderActor,
-                Nick = competitor?.NickName ?? $"Actor{senderActor}",
+                Nick = player?.NickName ?? $"Actor{senderActor}",
                 Total = total, MatchCount = total - diffs.Count,
                 Mismatches = diffs.OrderByDescending(m => m.Weight).ToList(),
                 Seed = seed, FirstDivergence = firstDiv,
@@ -554,9 +552,9 @@ namespace RandomTerrainEnhance
             var nms = top.Select(m => Names.Truncate(m.Name, 48)).ToArray();
             var stats = new int[top.Count * 3];
             for (int i = 0; i < top.Count; i++) { stats[i * 3] = top[i].HostCount; stats[i * 3 + 1] = top[i].TheirCount; stats[i * 3 + 2] = top[i].PosDiff ? 1 : 0; }
-            var nms_bio = top.Select(m => m.Biome ?? "").ToArray();
+            var biomes = top.Select(m => m.Biome ?? "").ToArray();
             // Order must match the indices read in OnPhotonEvent, with the token last at index 10.
-            object[] data = { r.Actor, r.Nick, r.Total, r.MatchCount, ids, nms, stats, r.Seed, r.FirstDivergence, nms_bio, tok };
+            object[] data = { r.Actor, r.Nick, r.Total, r.MatchCount, ids, nms, stats, r.Seed, r.FirstDivergence, biomes, tok };
             // 廣播給其他玩家：主機換主後接手重播也靠這個。主機自己已有未截斷的結果，不再收回截斷的副本。
             PhotonNetwork.RaiseEvent(SyncCheck.EV_RESULT, data,
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
@@ -589,7 +587,7 @@ namespace RandomTerrainEnhance
         {
             try
             {
-                var dir = Path.Combine(Paths.ConfigPath, "随机地形增强");
+                var dir = Path.Combine(Paths.ConfigPath, Plugin.LOG_DIR);
                 Directory.CreateDirectory(dir);
                 // The file name has minute resolution and text is appended, so reports within the
                 // same minute share one file.
@@ -643,7 +641,7 @@ namespace RandomTerrainEnhance
                             ?? rs?.GetType().GetField("biomes")?.GetValue(rs);
                 if (sections is not IEnumerable list) return;
                 var parts = new List<string>();
-                var parts2 = new List<string>();
+                var shortParts = new List<string>();
                 BiomeOrder.Clear();
                 foreach (var s in list)
                 {
@@ -663,14 +661,14 @@ namespace RandomTerrainEnhance
                         BiomeOrder.Add(Names.BiomeShort(type));
                         parts.Add(string.IsNullOrEmpty(variant) ? (Loc.Zh ? Names.Biome(type) : type)
                             : (Loc.Zh ? Names.Biome(type) + "·" + Names.Variant(variant) : type + "·" + variant));
-                        parts2.Add(string.IsNullOrEmpty(variant) ? (Loc.Zh ? Names.BiomeShort(type) : type)
+                        shortParts.Add(string.IsNullOrEmpty(variant) ? (Loc.Zh ? Names.BiomeShort(type) : type)
                             : (Loc.Zh ? Names.BiomeShort(type) + "·" + Names.VariantShort(variant) : type + "·" + variant));
                     }
                 }
                 if (parts.Count > 0)
                 {
                     BiomeSummary = string.Join(" → ", parts);
-                    BiomeSummaryShort = Names.Truncate(string.Join(" → ", parts2), 40);
+                    BiomeSummaryShort = Names.Truncate(string.Join(" → ", shortParts), 40);
                 }
             }
             catch { }
