@@ -122,10 +122,10 @@ namespace RandomTerrainEnhance
 
         // ---- Photon generation lock ----
 
-        private static string _pendingLock;               // seed|usedBake|gateA|gateB
+        private static string _pendingLock;               // seed|bake|fix|vf
         private static string _pendingLockToken;
 
-        internal static System.Nullable<int> GeneratedSceneHandle { get; private set; }
+        internal static int? GeneratedSceneHandle { get; private set; }
 
         public static bool? GetRoomFix() => Negotiate.GetRoomBool(Targets.TR.Keys.Fix);
         public static bool FixActive => Targets.TR.State.FixActive;
@@ -244,8 +244,7 @@ namespace RandomTerrainEnhance
                 int h = (int)2166136261;
                 for (; t != null; t = t.parent)
                 {
-                    string name = t.name;
-                    foreach (char c in name)
+                    foreach (char c in t.name)
                     {
                         h = (h ^ c) * 16777619;
                     }

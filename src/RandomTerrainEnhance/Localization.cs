@@ -190,7 +190,7 @@ namespace RandomTerrainEnhance
                     var cp = PhotonNetwork.CurrentRoom.CustomProperties;
                     if (cp != null && cp["TC_round"] is string round && round.Length > 0 &&
                         cp["TC_start"] is int tcStart && (tcStart == 0 || tcStart == 1) &&
-                        cp["TC_mapData_v2"] is byte[] worlds && worlds.Length > 0)
+                        cp["TC_mapData_v2"] is byte[] mapData && mapData.Length > 0)
                         return true;
                 }
                 // _resolved is set before the attempt, so a failed lookup is never retried. A
@@ -225,8 +225,8 @@ namespace RandomTerrainEnhance
         public static string Translate(string raw)
         {
             if (string.IsNullOrEmpty(raw)) return raw;
-            string en;
-            if (Map.TryGetValue(raw, out en)) return en;
+            string zh;
+            if (Map.TryGetValue(raw, out zh)) return zh;
             // An exact match wins; otherwise the first key, in dictionary enumeration order, that
             // the name starts with is used. For example, "Scorpions (3)" has no exact entry,
             // starts with "Scorpion", and so gives 蝎子.
@@ -361,7 +361,6 @@ namespace RandomTerrainEnhance
 
         private static readonly Dictionary<string, string> Map = new Dictionary<string, string>
         {
-            // ── Bundled translation table
             { "Bounce Shrooms", "大型踏板菇" },
             { "Shroom Spawners", "蘑菇刷新点" },
             { "Glow Mushrooms", "发光蘑菇" },

@@ -85,10 +85,10 @@ namespace RandomTerrainEnhance
             // is translated again after each of them runs.
             foreach (string name in new[] { "OnBiomeChanged", "OnBiomeVariantChanged" })
             {
-                MethodInfo signalChanged = AccessTools.Method(manager, name);
-                if (signalChanged != null)
+                MethodInfo handler = AccessTools.Method(manager, name);
+                if (handler != null)
                 {
-                    harmony.Patch(signalChanged, postfix: new HarmonyMethod(typeof(TrLocalization), "OnSetup"));
+                    harmony.Patch(handler, postfix: new HarmonyMethod(typeof(TrLocalization), "OnSetup"));
                 }
             }
             Loc.Changed += RefreshAll;

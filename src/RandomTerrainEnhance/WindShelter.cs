@@ -14,7 +14,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
-namespace RandomTerrainEnhance; // 命名空间
+namespace RandomTerrainEnhance;
 
 // 风暴"遮蔽"射线兜底（参考 Fair Storms 的做法，作为内置项）。
 // 原版判定"地形算不算挡住了风"依赖烘焙光照图；关烘焙时遮蔽判定失真：躲在地形后风照样降温推人。
@@ -27,22 +27,22 @@ public static class WindShelter
     /// <summary>
     /// Null until Init runs; a null or false entry means the feature is off.
     /// </summary>
-    public static ConfigEntry<bool> Enable; // 公开配置
+    public static ConfigEntry<bool> Enable;
     /// <summary>
     /// Held in game metres; Sheltered divides by CharacterStats.unitsToMeters, so the default of 10
     /// units becomes a 10-unit ray again.
     /// </summary>
-    public static ConfigEntry<float> Distance; // 公开配置
+    public static ConfigEntry<float> Distance;
 
-    private static Type _tWind; // 私有静态变量
-    private static Type _tCharacter; // 私有静态变量
+    private static Type _tWind;
+    private static Type _tCharacter;
     private static FieldInfo _fWindDir, _fInsideBounds, _fLocalCharacter; // 风向 / 本地角色在区内 / 本地角色
     private static PropertyInfo _pLocalCharacter, _pCenter;              // 本地角色属性 / 角色中心
     /// <summary>
     /// _probed is set before any lookup, so Probe runs at most once even if it throws. _ready means
     /// every member the ray test needs was found.
     /// </summary>
-    private static bool _probed, _ready; // 私有静态变量
+    private static bool _probed, _ready;
     /// <summary>
     /// Terrain and Map layers, or the default raycast layers when neither name exists and GetMask
     /// gives 0.
@@ -89,7 +89,6 @@ public static class WindShelter
             }
             if (_tCharacter != null)
             {
-                // When both the field and the property exist, the field is read.
                 _fLocalCharacter = AccessTools.Field(_tCharacter, "localCharacter"); _pLocalCharacter = AccessTools.Property(_tCharacter, "localCharacter"); _pCenter = AccessTools.Property(_tCharacter, "Center"); // 本地角色：字段优先，否则用属性
                 _fRefs = AccessTools.Field(_tCharacter, "refs");                                                                   // 被遮蔽时复原攀爬耐力倍率
                 _fClimbing = _fRefs == null ? null : AccessTools.Field(_fRefs.FieldType, "climbing");
@@ -113,8 +112,8 @@ public static class WindShelter
             // Prefers the (Character, float) overload, otherwise looks the method up by name
             // alone.
             MethodInfo mAdd = AccessTools.Method(_tWind, "AddWindForceToCharacter", new[] { _tCharacter, typeof(float) }) ?? AccessTools.Method(_tWind, "AddWindForceToCharacter");
-            if (mStatus != null) harmony.Patch(mStatus, prefix: new HarmonyMethod(typeof(WindShelter), nameof(ApplyStatusPrefix)) { priority = 200 });       // 优先于其它前缀
-            if (mAdd != null) harmony.Patch(mAdd, prefix: new HarmonyMethod(typeof(WindShelter), nameof(AddForcePrefix)) { priority = 200 });              // 同上
+            if (mStatus != null) harmony.Patch(mStatus, prefix: new HarmonyMethod(typeof(WindShelter), nameof(ApplyStatusPrefix)) { priority = Priority.Low });       // 优先于其它前缀
+            if (mAdd != null) harmony.Patch(mAdd, prefix: new HarmonyMethod(typeof(WindShelter), nameof(AddForcePrefix)) { priority = Priority.Low });              // 同上
             Plugin.Log.LogInfo($"[地形增强] 已挂接内置风暴遮蔽射线兜底（ApplyStatus={mStatus != null} AddForce={mAdd != null}）。");
         }
         catch (Exception e) { Plugin.Log.LogWarning("[地形增强] 挂接风暴遮蔽兜底失败: " + e.Message); }
@@ -131,9 +130,9 @@ public static class WindShelter
         bool noBake = (Plugin.GetRoomBake() ?? Plugin.GetLocalBake()) == false;    // 不确定不接管：只在确认关烘焙时接管（单机用本地）
         if (!noBake) return false;
         if (windZone == null) return false;
-        string on = windZone.name;
+        string zoneName = windZone.name;
         // Exact name match on the zone's GameObject.
-        return on == "SnowStorm" || on == "WindStorm";   // Roots 的 WindStorm 也用此 prefab
+        return zoneName == "SnowStorm" || zoneName == "WindStorm";   // Roots 的 WindStorm 也用此 prefab
     }
 
     private static bool Sheltered(Component windZone)   // 上风射线判定本地角色是否被地形遮蔽（按风区节流缓存）
@@ -179,7 +178,7 @@ public static class WindShelter
     /// <summary>
     /// Clears both dictionaries, so the next call for every zone casts fresh rays.
     /// </summary>
-    public static void ResetCache()                                  // 公开静态方法
+    public static void ResetCache()
     {
         _nextProbe.Clear(); _shelteredCache.Clear();                 // 遮蔽判定的逐 windZone 射线缓存
     }
